@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.Web;
+using System.Web.Http;
+using NorteNor.FormBuilder.Api;
+
+namespace NorteNor.FormBuilder.Api
+{
+    /// <summary>
+    /// Empty controller; routes still require ApiAuthorize.
+    /// </summary>
+    [ApiAuthorize()]
+    public class HomeController : ApiControllerBase
+    {
+        public HomeController() { }
+    }
+}

@@ -1,0 +1,9 @@
+using Mapster;
+
+namespace NorteNor.FormBuilder.Controller
+{
+    public class PortalTabInfoOutput 
+    {       
+      
+    }
+}

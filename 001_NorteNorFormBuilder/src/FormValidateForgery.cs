@@ -1,0 +1,102 @@
+using DotNetNuke.Common.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Web;
+
+namespace NorteNor.FormBuilder
+{
+    /// <summary>
+    /// 表单防伪验证
+    /// </summary>
+    public class FormValidateForgery
+    {
+        readonly HttpContextBase Context;
+        public CookieUtil Cookie { get; set; }
+
+        public FormValidateForgery(HttpContextBase _Context)
+        {
+            Context = _Context;
+            Cookie = new CookieUtil(Context);
+        }
+
+        /// <summary>
+        /// 创建防伪Token
+        /// </summary>
+        /// <param name="FormId"></param>
+        /// <returns></returns>
+        public long CreateToken(int FormId)
+        {
+            // Reuses the token already stored in this form's cookie, so repeated renders return
+            // the same value. The current UTC tick count becomes the token only when no cookie
+            // exists yet.
+            long nt = xUserTime.UtcTime().Ticks;
+            string value = Cookie.Get($"FormValidate_Encoded{FormId.ToString()}", "");
+            if (!value.IsNullOrWhiteSpace())
+                nt = UrlUtils.DecryptParameter(value).ConvertToLong();
+            else
+                Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(nt.ToString()));
+
+            return nt;
+        }
+
+
+
+        /// <summary>
+        /// 重新创建Token值,用于表单验证码后提交
+        /// </summary>
+        /// <param name="FormId"></param>
+        /// <returns></returns>
+        public long ReCreateToken(int FormId)
+        {
+            // Always overwrites the cookie with a fresh tick value, so any token handed out
+            // earlier for this form stops matching.
+            long nt = xUserTime.UtcTime().Ticks;
+            Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(nt.ToString()));
+            return nt;
+        }
+
+        /// <summary>
+        /// 验证请求是否有效
+        /// </summary>
+        /// <param name="FormId"></param>
+        /// <param name="InputForm"></param>
+        /// <returns></returns>
+        public bool ValidateRequest(int FormId, Dictionary<string, string> InputForm)
+        {
+            bool result = false;
+            // The posted field and the cookie share one name per form. Missing, empty or
+            // whitespace input fails at once.
+            string requstToken = InputForm.GetValue($"FormValidate_Encoded{FormId.ToString()}", "");
+            if (!requstToken.IsNullOrWhiteSpace())
+            {
+                long RequestValidate = 0;
+                try
+                {
+                    // The posted token is decrypted with a per-form key, while the cookie value
+                    // uses the single-argument overload. A value copied from the cookie into the
+                    // form therefore is not decrypted under the same key.
+                    long Token = UrlUtils.DecryptParameter(requstToken, $"FormValidate{FormId.ToString()}").ConvertToLong();
+                    string cookieReq = Cookie.Get($"FormValidate_Encoded{FormId.ToString()}", "");
+                    if (!cookieReq.IsNullOrWhiteSpace())
+                    {
+                        RequestValidate = UrlUtils.DecryptParameter(cookieReq).ConvertToLong();
+                    }
+                    // A missing cookie leaves RequestValidate at 0, so the request fails. Any
+                    // decrypt or parse exception is swallowed and also yields false.
+                    if (RequestValidate > 0 && Token == RequestValidate)
+                    {
+                        result = true;
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            return result;
+        }
+
+
+    }
+
+
+}

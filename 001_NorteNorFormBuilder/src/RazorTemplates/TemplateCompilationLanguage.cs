@@ -1,0 +1,17 @@
+namespace NorteNor.FormBuilder.RazorTemplates
+{
+    /// <summary>
+    /// TemplateCompilationLanguage
+    /// </summary>
+    public enum TemplateCompilationLanguage
+    {
+        /// <summary>
+        /// C#
+        /// </summary>
+        CSharp,
+        /// <summary>
+        /// VB
+        /// </summary>
+        VisualBasic
+    }
+}
