@@ -34,7 +34,7 @@ namespace NorteNor.FormBuilder
 
         public ModuleUrlHelper(ViewContext viewContext, RouteCollection routeCollection) : base(viewContext, routeCollection)
         {
-            this.HttpContext = viewContext.ControllerContext.HttpContext;
+            this.HttpContext = viewContext.HttpContext;
             this._viewContext = viewContext;
 
         }

@@ -123,7 +123,7 @@ namespace NorteNor.FormBuilder.Api
         {
             // Ids that are not in the module folder are skipped silently; the response echoes the
             // requested ids, not the ones actually deleted.
-            List<int> DeleteFileIds = FileIds.SplitToInts();
+            var DeleteFileIds = FileIds.SplitToInts();
             foreach (int id in DeleteFileIds)
             {
                 if (IsModuleFile(id))

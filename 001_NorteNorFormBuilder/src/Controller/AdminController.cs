@@ -4,8 +4,6 @@ using global::System.Linq;
 using global::System.Text;
 using global::System.Web;
 using global::System.Web.Mvc;
-using global::NorteNorAssist;
-using global::NorteNor.FormBuilder.Components.Contracts;
 using global::NorteNor.FormBuilder.Components;
 using global::NorteNor.Modules.LicenseMVC;
 using global::Mapster;
@@ -97,12 +95,12 @@ namespace NorteNor.FormBuilder.Controller
         [MvcAuthorize(ControllerType = ControllerType.Api)]
         public RESTfulResult GetMailTemplate(string Name)
         {
-            MailTemplateModel template = _mailTemplateRepository.GetTemplate(ModuleId, Name);
+            MailTemplateModel template = _mailTemplateRepository.GetTemplate(PortalId, Name);
             if(template == null || template.Id <= 0)
             {
                 if (Language != "en-US")
                 {
-                    template = _mailTemplateRepository.GetTemplate(ModuleId, Name);
+                    template = _mailTemplateRepository.GetTemplate(PortalId, Name);
                 }
             }
             // A null result and an Id of zero or less both count as "not stored". The defaults for
@@ -128,10 +126,10 @@ namespace NorteNor.FormBuilder.Controller
         public RESTfulResult SaveMailTemplate(MailTemplateModel FormData,string Name)
         {
             // As in GetMailTemplate, an Id of zero or less counts as "not stored".
-            MailTemplateModel template = _mailTemplateRepository.GetTemplate(ModuleId, Name);
+            MailTemplateModel template = _mailTemplateRepository.GetTemplate(PortalId, Name);
             if (template == null || template.Id <= 0)
             {
-                template = _mailTemplateRepository.GetTemplate(ModuleId, Name);
+                template = new MailTemplateModel();
             }
            
             // Only content, recipients and status come from the form. For a stored template, name
@@ -147,12 +145,12 @@ namespace NorteNor.FormBuilder.Controller
             {
                 template.Name = FormData.Name;
                 template.PortalId = PortalId;
-                template.CreatedTime = NorteNor.Modules.NorteNorUtilities.xUserTime.UtcTime();
+                template.CreatedTime = NorteNor.FormBuilder.xUserTime.UtcTime();
                 _mailTemplateRepository.Add(template);
             }
             else
             {
-                template.UpdatedTime = NorteNor.Modules.NorteNorUtilities.xUserTime.UtcTime();
+                template.UpdatedTime = NorteNor.FormBuilder.xUserTime.UtcTime();
                 _mailTemplateRepository.Update(template);
             }
             return new RESTfulResult() { data = template, msg = Lang("Mail template saved successfully!") };
@@ -293,7 +291,7 @@ namespace NorteNor.FormBuilder.Controller
                      r.children = HandleAdminMenu(r.children, KeyIDs );
                 }
             });
-            return Json.ToJson(json);
+            return NorteNor.FormBuilder.Json.ToJson(json);
          }
         /// <summary>
         /// Localizes titles and builds links for each level, recursing through children. Items

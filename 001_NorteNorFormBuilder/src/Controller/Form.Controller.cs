@@ -21,8 +21,7 @@ using DotNetNuke.Services.FileSystem;
 using DotNetNuke.Security;
 
 using NorteNor.FormBuilder.Models;
-using NorteNor.FormBuilder.AddonRepository;
-using NorteNor.Modules.License;
+using NorteNor.Modules.LicenseMVC;
 
 namespace NorteNor.FormBuilder.Controller
 {

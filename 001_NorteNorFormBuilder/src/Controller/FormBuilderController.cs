@@ -1,6 +1,5 @@
 using NorteNor.FormBuilder.EventBus;
 using NorteNor.FormBuilder.Models;
-using NorteNor.FormBuilder.Repository;
 using DotNetNuke.Common;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.ComponentModel;
@@ -637,7 +636,7 @@ namespace NorteNor.FormBuilder.Controller
 
                     if (formSettings.GetValue<bool>("GoogleRecaptcha_Enable", false))
                     {
-                        BindJavaScriptFile("google.recaptcha", $"https://www.google.com/recaptcha/api.js?render={formSettings.GetValue<string>("GoogleRecaptcha_SiteKey", "")}&hl={this.Language}", isAtTop: true);
+                        BindJavaScriptFile("google.recaptcha", $"https://www.google.com/recaptcha/api.js?render={formSettings.GetValue<string>("GoogleRecaptcha_SiteKey", "")}&hl={this.Language}", Async: true);
                         HtmlNode htmlGoogleRecaptchaEncoded = HtmlNode.CreateNode($"<input type=\"hidden\" id=\"GoogleRecaptcha_Encoded{formId}\" name=\"GoogleRecaptcha_Encoded{formId}\" />");
                         htmlothers.AppendChild(htmlGoogleRecaptchaEncoded);
                     }
@@ -669,7 +668,7 @@ namespace NorteNor.FormBuilder.Controller
             resources.Add(new ResourceEntity(DnnUrl.ValidationLangJS()));
             resources.Add(new ResourceEntity($"{ModulePath}Resources/plugins/validation/jquery.validationEngine2.min.js"));
             resources.Add(new ResourceEntity($"{ModulePath}Resources/theme/js/from-theme.js"));
-            BindResources(resources, isAtTop: false);
+            BindResources(resources, Async: false);
 
             return View(viewModels);
         }

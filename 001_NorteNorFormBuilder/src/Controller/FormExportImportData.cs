@@ -7,7 +7,6 @@ using DotNetNuke.Framework;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Entities.Controllers;
-using Extensions = NorteNor.FormBuilder.Components.Extensions;
 using Mapster;
 
 namespace NorteNor.FormBuilder.Controller

@@ -1,7 +1,5 @@
 using NorteNor.Modules.ModuleAnalyzing;
-using NorteNor.Modules.ModuleAnalyzing.Authorize;
-using NorteNor.Modules.ModuleAnalyzing.Filters;
-using NorteNor.Modules.ModuleAnalyzing.Helpers;
+using NorteNor.FormBuilder.Models;
 using DotNetNuke.Collections;
 using DotNetNuke.Data;
 using DotNetNuke.Entities.Modules.Actions;
@@ -141,7 +139,7 @@ namespace NorteNor.FormBuilder.Controller
             {
                 FormDefaultModel.FormId = Record.FormId;
                 var FormConfigDicts = FormDefaultModel.Configs = _formConfigRepository.GetDictsByFormId(PortalId, Record.FormId);
-                var Elements = FormDefaultModel.Elements = Json.ToList<ElementItem>(
+                var Elements = FormDefaultModel.Elements = NorteNor.FormBuilder.Json.ToList<ElementItem>(
                     FormConfigDicts.GetValue<string>("ElementList", "[]"))
                     .Where(x => !new[] { "page", "row", "col", "group", "submit", "captcha" }.Contains(x.Type)).ToList();
 
@@ -251,7 +249,7 @@ namespace NorteNor.FormBuilder.Controller
 
             if (Records != null && Records.Count > 0)
             {
-                var ElementItems = Json.ToList<ElementItem>(_formConfigRepository.GetDictsByFormId(PortalId, FormId)
+                var ElementItems = NorteNor.FormBuilder.Json.ToList<ElementItem>(_formConfigRepository.GetDictsByFormId(PortalId, FormId)
                     .GetValue<string>("Elements", "[]")).ToList()
                     .Where(x => !new[] { "html", "page", "row", "col", "group", "submit" }.Contains(x.Type))
                     .ToList();
@@ -273,7 +271,7 @@ namespace NorteNor.FormBuilder.Controller
                             if (Element.Type == "file" && !Content.IsNullOrWhiteSpace())
                             {
                                 var Urls = new List<string>();
-                                var Files = Json.ToObject<List<DnnFileStorage>>(Content);
+                                var Files = NorteNor.FormBuilder.Json.ToObject<List<DnnFileStorage>>(Content);
                                 foreach (var DnnFile in Files)
                                 {
                                     Urls.Add(DotNetNuke.Common.Globals.AddHTTP($"{PortalSettings.PrimaryAlias.HTTPAlias}{DotNetNuke.Common.Globals.LinkClick($"fileid={DnnFile.FileId}", DotNetNuke.Common.Utilities.Null.NullInteger, DotNetNuke.Common.Utilities.Null.NullInteger)}"));
@@ -289,7 +287,7 @@ namespace NorteNor.FormBuilder.Controller
                                     var file = new FileInfo(Context.Server.MapPath(Content));
                                     if (file.Exists)
                                     {
-                                        imgBytes = File.ReadAllBytes(file.FullName);
+                                        imgBytes = System.IO.File.ReadAllBytes(file.FullName);
                                     }
                                 }
                                 else if (Content.StartsWith("data:image/"))

@@ -6,7 +6,6 @@ using DotNetNuke.Entities.Users;
 using DotNetNuke.Framework;
 using NorteNor.FormBuilder.Components;
 using Mapster;
-using Extensions = NorteNor.FormBuilder.Components.Extensions;
 
 namespace NorteNor.FormBuilder.Controller
 {

@@ -14,6 +14,7 @@ using DotNetNuke.Services.Localization;
 using DotNetNuke.Services.Mail;
 using Mapster;
 using NorteNor.FormBuilder.Controller;
+using NorteNor.FormBuilder.Models;
 
 namespace NorteNor.FormBuilder.EventBus
 {

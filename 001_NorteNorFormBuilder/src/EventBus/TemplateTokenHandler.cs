@@ -1,4 +1,5 @@
 using NorteNor.FormBuilder.Controller;
+using NorteNor.FormBuilder.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

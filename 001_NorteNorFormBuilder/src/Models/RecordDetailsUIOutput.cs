@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NorteNor.FormBuilder.Controller;
 
 namespace NorteNor.FormBuilder.Models
 {
