@@ -324,11 +324,11 @@ namespace NorteNor.FormBuilder
         private void SetLang(string key, string value, string ResourceFilePath)
         {
             var _Language = this.Language;
-            // The save runs once and blocks until done. HostingEnvironment.MapPath is used because
-            // it does not depend on an HTTP context.
+            // The save runs once and blocks until done. The path is mapped before, on the request
+            // thread: under Mono HostingEnvironment.MapPath gives null without an HTTP context.
+            var LanguagesFile = HostingEnvironment.MapPath(ResourceFilePath).GetFileInfo().Directory;
             Parallel.For(0, 1, x =>
             {
-                var LanguagesFile = HostingEnvironment.MapPath(ResourceFilePath).GetFileInfo().Directory;
                 if (LanguagesFile.Exists == false)
                 {
                     LanguagesFile.Create();

@@ -57,12 +57,13 @@ trap 'stop; exit 130' INT TERM
 setsid fastcgi-mono-server4 "/applications=/:$SITE" "/socket=tcp:127.0.0.1:$FCGI_PORT" \
     >> "$LOGS/fastcgi.log" 2>&1 < /dev/null &
 echo $! > "$RUN/fastcgi.pid"
-nginx -c "$RUN/nginx.conf" -p "$RUN" -e "$LOGS/nginx-error.log"
+nginx -c "$RUN/nginx.conf" -p "$RUN" -e "$LOGS/nginx-error.log" || { stop; exit 1; }
 
 # The first request starts the application (database, install script, routes) and compiles the views.
 probe="$URL/DesktopModules/MVC/NorteNor_FormBuilder/FormBuilder/Views?moduleid=1&tabid=1"
 code=000
 for _ in $(seq 60); do
+    kill -0 "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || break
     code="$(curl -s -o /dev/null -w '%{http_code}' --max-time 180 "$probe" || true)"
     case "$code" in
         000|502|503|504) sleep 2 ;;

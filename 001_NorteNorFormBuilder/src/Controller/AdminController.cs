@@ -123,6 +123,7 @@ namespace NorteNor.FormBuilder.Controller
 
         [HttpPost]
         [MvcAuthorize(ControllerType = ControllerType.Api)]
+        [ValidateInput(false)]
         public RESTfulResult SaveMailTemplate(MailTemplateModel FormData,string Name)
         {
             // As in GetMailTemplate, an Id of zero or less counts as "not stored".

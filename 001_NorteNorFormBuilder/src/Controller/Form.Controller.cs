@@ -169,7 +169,7 @@ namespace NorteNor.FormBuilder.Controller
 
         [HttpPost]
         [MvcAuthorize(ControllerType = ControllerType.Api)]
-
+        [ValidateInput(false)]
         public RESTfulResult DesignToSave(AddFormItem input, int FormId)
         {
             if (input.Name.IsNullOrWhiteSpace())

@@ -130,6 +130,7 @@ namespace NorteNor.FormBuilder.Controller
         /// <returns></returns>
         [HttpPost]
         [MvcAuthorize(ControllerType = ControllerType.Api)]
+        [ValidateInput(false)]
         public RESTfulResult SaveMailTemplate(MailTemplateModel FormData, int FormId)
         {
             // An Id that matches no template in this portal falls through to creating a new one,

@@ -46,7 +46,7 @@ namespace DotNetNuke.Entities.Modules
 
         /// <summary>
         /// The module's settings, read when first used and read again after ModuleController changed or cleared
-        /// settings; changes made to the table itself are not saved.
+        /// settings; a value set on the table is saved, as DNN's settings host saves what a Settings action sets.
         /// </summary>
         public Hashtable ModuleSettings
         {
@@ -55,9 +55,32 @@ namespace DotNetNuke.Entities.Modules
                 if (_moduleSettings == null || _settingsVersion != ModuleController.SettingsVersion)
                 {
                     _settingsVersion = ModuleController.SettingsVersion;
-                    _moduleSettings = ModuleID > 0 ? new ModuleController().GetModuleSettings(ModuleID) : new Hashtable();
+                    _moduleSettings = new SavedSettings(ModuleID, ModuleID > 0 ? new ModuleController().GetModuleSettings(ModuleID) : new Hashtable());
                 }
                 return _moduleSettings;
+            }
+        }
+
+        private class SavedSettings : Hashtable
+        {
+            private readonly int _moduleId;
+
+            public SavedSettings(int moduleId, Hashtable values) : base(values)
+            {
+                _moduleId = moduleId;
+            }
+
+            public override object this[object key]
+            {
+                get { return base[key]; }
+                set
+                {
+                    base[key] = value;
+                    if (_moduleId > 0)
+                    {
+                        new ModuleController().UpdateModuleSetting(_moduleId, Convert.ToString(key), Convert.ToString(value));
+                    }
+                }
             }
         }
 
