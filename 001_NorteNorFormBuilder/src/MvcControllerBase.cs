@@ -474,6 +474,7 @@ namespace NorteNor.FormBuilder
             // built from it.
             base.Initialize(requestContext);
             this.DnnUrl = new ModuleUrlHelper(requestContext, this);
+            ModuleResourceFile = $"~/DesktopModules/MVC/{ModuleContext.Configuration?.DesktopModule.FolderName}/{Localization.LocalResourceDirectory}/ModuleResourceFile.resx";
         }
 
         /// <summary>

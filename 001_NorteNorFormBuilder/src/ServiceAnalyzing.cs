@@ -59,7 +59,7 @@ namespace NorteNor.FormBuilder
                         HtmlNode node = htmlNode?.SelectSingleNode($"//div[@id='FormBuilder-{formId}']");
                         if (node is HtmlNode && !node.Id.IsNullOrWhiteSpace())
                         {
-                            node.SetAttributeValue("action", Action("SubmitForm", "FormBuilder", new { id = formItem.Id }));
+                            node.SetAttributeValue("action", Action("SubmitForm", "FormBuilder", new { FormId = formItem.Id }));
 
                             var others = HtmlNode.CreateNode("<div class=\"form-others\"></div>");
                             others.AppendChild(HtmlNode.CreateNode($"<input type=\"hidden\" id=\"FormUrl{formId}\" name=\"FormUrl{formId}\" value=\"{System.Net.WebUtility.HtmlEncode($"{Context.Request.GetFullUrl()}")}\" />"));

@@ -47,7 +47,7 @@ OUT="$(dotnet msbuild "$HERE/Site.csproj" -nologo -p:Configuration=Debug -getPro
 # Lay out the site folder as a DotNetNuke install has it.
 mkdir -p "$SITE/bin" "$SITE/DesktopModules/MVC" "$SITE/Portals/0" "$SITE/App_Data/Mail" "$LOGS" "$RUN"
 cp -a "$OUT." "$SITE/bin/"
-cp "$HERE/Web.config" "$HERE/Global.asax" "$SITE/"
+cp "$HERE/Web.config" "$HERE/Global.asax" "$HERE/Default.aspx" "$SITE/"
 ln -sfn "$ROOT/001_NorteNorFormBuilder" "$SITE/DesktopModules/MVC/NorteNor_FormBuilder"
 sed -e "s|@USER@|$(id -un)|" -e "s|@RUN@|$RUN|g" -e "s|@LOGS@|$LOGS|g" -e "s|@SITE@|$SITE|g" \
     -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" "$HERE/nginx.conf" > "$RUN/nginx.conf"
@@ -84,6 +84,7 @@ echo "Site answers ($code from $probe)."
 echo "  Site folder: $SITE (database, mail pickup and logs in App_Data/)"
 echo "  Form admin:  $URL/DesktopModules/MVC/NorteNor_FormBuilder/Form/Index?moduleid=1&tabid=1"
 echo "  Visitor:     $URL/DesktopModules/MVC/NorteNor_FormBuilder/FormBuilder/Views?moduleid=1&tabid=1"
+echo "  Page:        $URL/Default.aspx?tabid=1 (the module through the analyzing framework)"
 echo "  Web API:     $URL/DesktopModules/NorteNor_FormBuilder/API/{controller}/{action}?moduleid=1&tabid=1"
 echo "  Sign in as a seeded user with the cookie dnnuser=host|admin|user (e.g. curl -b dnnuser=admin)."
 echo "Stop with: $0 stop"
