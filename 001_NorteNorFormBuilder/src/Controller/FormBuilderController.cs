@@ -547,7 +547,8 @@ namespace NorteNor.FormBuilder.Controller
                 foreach (var key in allKeys)
                 {
                     List<IFileInfo> DnnFiles = new List<IFileInfo>();
-                    DotNetNuke.Collections.CollectionExtensions.ForEach(Request.Files.GetMultiple(key), PostFile =>
+                    // The files posted under this key, by index: Mono's HttpFileCollection has no GetMultiple.
+                    DotNetNuke.Collections.CollectionExtensions.ForEach(Enumerable.Range(0, Request.Files.Count).Where(i => Request.Files.AllKeys[i] == key).Select(i => Request.Files[i]), PostFile =>
                     {
                         if (CheckValidFileName(PostFile.FileName) && PortalController.Instance.HasSpaceAvailable(FormItem.PortalId, PostFile.ContentLength))
                         {
