@@ -343,35 +343,31 @@ namespace NorteNor.Tests
         public static List<JObject> Rows(string sql, params object[] args)
         {
             var rows = new List<JObject>();
-            var builder = new Mono.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = DataContext.DatabasePath, Version = 3 };
-            using (var connection = new Mono.Data.Sqlite.SqliteConnection(builder.ConnectionString))
+            Run(sql, args, command =>
             {
-                connection.Open();
-                using (var command = new Mono.Data.Sqlite.SqliteCommand(sql, connection))
+                using (var reader = command.ExecuteReader())
                 {
-                    for (int i = 0; i < args.Length; i++)
+                    while (reader.Read())
                     {
-                        command.Parameters.Add(new Mono.Data.Sqlite.SqliteParameter("@" + i, args[i]));
-                    }
-                    using (var reader = command.ExecuteReader())
-                    {
-                        while (reader.Read())
+                        var row = new JObject();
+                        for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            var row = new JObject();
-                            for (int i = 0; i < reader.FieldCount; i++)
-                            {
-                                row[reader.GetName(i)] = reader.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(reader.GetValue(i));
-                            }
-                            rows.Add(row);
+                            row[reader.GetName(i)] = reader.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(reader.GetValue(i));
                         }
+                        rows.Add(row);
                     }
                 }
-            }
+            });
             return rows;
         }
 
         /// <summary>Runs a statement on the current database (args bound as @0, @1 ...).</summary>
         public static void Execute(string sql, params object[] args)
+        {
+            Run(sql, args, command => command.ExecuteNonQuery());
+        }
+
+        private static void Run(string sql, object[] args, Action<Mono.Data.Sqlite.SqliteCommand> use)
         {
             var builder = new Mono.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = DataContext.DatabasePath, Version = 3 };
             using (var connection = new Mono.Data.Sqlite.SqliteConnection(builder.ConnectionString))
@@ -383,7 +379,7 @@ namespace NorteNor.Tests
                     {
                         command.Parameters.Add(new Mono.Data.Sqlite.SqliteParameter("@" + i, args[i]));
                     }
-                    command.ExecuteNonQuery();
+                    use(command);
                 }
             }
         }
