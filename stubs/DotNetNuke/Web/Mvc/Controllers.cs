@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using System.Web.UI;
+using System.Web.UI.WebControls;
 using DotNetNuke.Common;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
@@ -63,9 +64,36 @@ namespace DotNetNuke.Web.Mvc.Framework.Controllers
         public string LocalResourceFile => GetLocalResourceFile(ModuleContext, ControllerContext?.RouteData?.Values["controller"] as string ?? GetType().Name.Replace("Controller", ""));
 
         /// <summary>
-        /// A page object for code that registers controls and scripts; it has no page life cycle.
+        /// A page object for code that registers controls and scripts; it has no page life cycle. Its
+        /// "ClientResourceIncludes" holder takes the page's CSS and script includes.
         /// </summary>
-        public Page DnnPage => _dnnPage ?? (_dnnPage = new Page());
+        public Page DnnPage
+        {
+            get
+            {
+                if (_dnnPage == null)
+                {
+                    _dnnPage = new Page();
+                    _dnnPage.Controls.Add(new PlaceHolder { ID = "ClientResourceIncludes" });
+                }
+                return _dnnPage;
+            }
+        }
+
+        /// <summary>
+        /// The includes the action bound are written after its view, where DNN's page would carry them in its head.
+        /// </summary>
+        protected override void OnResultExecuted(ResultExecutedContext filterContext)
+        {
+            base.OnResultExecuted(filterContext);
+            if (_dnnPage != null && filterContext.Result is ViewResultBase)
+            {
+                foreach (Control include in _dnnPage.FindControl("ClientResourceIncludes").Controls)
+                {
+                    include.RenderControl(new HtmlTextWriter(filterContext.HttpContext.Response.Output));
+                }
+            }
+        }
 
         public ModuleActionCollection ModuleActions { get; set; }
 
