@@ -7,10 +7,6 @@ namespace DotNetNuke.Collections
 {
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
-        int TotalCount { get; }
-        int PageCount { get; }
     }
 
     /// <summary>
@@ -22,16 +18,10 @@ namespace DotNetNuke.Collections
         {
             var items = source as IQueryable<T> ?? source.AsQueryable();
             TotalCount = items.Count();
-            PageIndex = pageIndex;
-            PageSize = pageSize;
-            PageCount = pageSize > 0 ? (TotalCount + pageSize - 1) / pageSize : 0;
             AddRange(items.Skip(pageIndex * pageSize).Take(pageSize));
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int PageCount { get; }
     }
 
     public static class CollectionExtensions
@@ -42,16 +32,6 @@ namespace DotNetNuke.Collections
             {
                 action(item);
             }
-        }
-
-        public static string Join(this IEnumerable<string> source, string separator)
-        {
-            return string.Join(separator, source);
-        }
-
-        public static bool Contains(this string source, string value, StringComparison comparison)
-        {
-            return source.IndexOf(value, comparison) >= 0;
         }
     }
 }

@@ -36,14 +36,7 @@ namespace DotNetNuke.ComponentModel.DataAnnotations
     {
         public CacheableAttribute(string cacheKey, CacheItemPriority priority, int timeOut)
         {
-            CacheKey = cacheKey;
-            CachePriority = priority;
-            CacheTimeOut = timeOut;
         }
-
-        public string CacheKey { get; set; }
-        public CacheItemPriority CachePriority { get; set; }
-        public int CacheTimeOut { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

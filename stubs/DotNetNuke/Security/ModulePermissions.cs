@@ -32,8 +32,8 @@ namespace DotNetNuke.Security.Permissions
     public class ModulePermissionController
     {
         /// <summary>
-        /// View and Anonymous are open to all; Host needs a superuser; Edit and Admin pass for superusers and
-        /// Administrators, and Edit also for users the module's permissions grant the key (default "EDIT").
+        /// View and Anonymous are open to all; Host needs a superuser; Edit passes for superusers, Administrators
+        /// and users the module's permissions grant the key (default "EDIT").
         /// </summary>
         public static bool HasModuleAccess(SecurityAccessLevel accessLevel, string permissionKey, ModuleInfo moduleConfiguration)
         {

@@ -8,9 +8,7 @@ namespace DotNetNuke.Security
     {
         Anonymous,
         View,
-        ViewPermissions,
         Edit,
-        Admin,
         Host
     }
 

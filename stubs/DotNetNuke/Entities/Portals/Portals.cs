@@ -15,13 +15,10 @@ namespace DotNetNuke.Entities.Portals
 {
     public class PortalAliasInfo
     {
-        public int PortalAliasID { get; set; }
-        public int PortalID { get; set; }
         /// <summary>
         /// Host and port, without scheme, e.g. "127.0.0.1:8080".
         /// </summary>
         public string HTTPAlias { get; set; }
-        public bool IsPrimary { get; set; }
     }
 
     public class PortalSettings
@@ -39,9 +36,7 @@ namespace DotNetNuke.Entities.Portals
         /// The portal's files as a URL path, "/Portals/0/".
         /// </summary>
         public string HomeDirectory { get; set; }
-        public string HomeDirectoryMapPath { get; set; }
         public string DefaultLanguage { get; set; }
-        public string CultureCode { get; set; }
         public bool EnableUrlLanguage { get; set; }
         public TimeZoneInfo TimeZone { get; set; }
 
@@ -110,7 +105,7 @@ namespace DotNetNuke.Entities.Portals
                 return (PortalSettings)context.Items["PortalSettings"];
             }
             PortalRow portal = new DataContext().Query<PortalRow>("SELECT * FROM Portals WHERE PortalID = 0").First();
-            var alias = new PortalAliasInfo { PortalAliasID = 1, PortalID = portal.PortalID, IsPrimary = true, HTTPAlias = "localhost" };
+            var alias = new PortalAliasInfo { HTTPAlias = "localhost" };
             int tabId = 1;
             if (context != null)
             {
@@ -128,9 +123,7 @@ namespace DotNetNuke.Entities.Portals
                 UserTabId = 1,
                 UserInfo = UserController.GetCurrentUserInfo(),
                 HomeDirectory = "/Portals/" + portal.PortalID + "/",
-                HomeDirectoryMapPath = HomeDirectoryMapPath,
                 DefaultLanguage = portal.DefaultLanguage,
-                CultureCode = portal.DefaultLanguage,
                 TimeZone = TimeZoneInfo.Utc
             };
             if (context != null)

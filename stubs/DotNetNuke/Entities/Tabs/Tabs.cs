@@ -13,12 +13,9 @@ namespace DotNetNuke.Entities.Tabs
     public class TabInfo
     {
         public int TabID { get; set; } = -1;
-        public int PortalID { get; set; }
         public string TabName { get; set; } = string.Empty;
-        public string Title { get; set; } = string.Empty;
         public int Level { get; set; }
         public bool IsVisible { get; set; } = true;
-        public bool IsDeleted { get; set; }
         public string CultureCode { get; set; } = string.Empty;
 
         /// <summary>
@@ -43,7 +40,7 @@ namespace DotNetNuke.Entities.Tabs
             var tabs = new List<TabInfo>();
             if (includeNoneSpecified)
             {
-                tabs.Add(new TabInfo { TabID = -1, PortalID = portalId, TabName = "<None Specified>" });
+                tabs.Add(new TabInfo { TabID = -1, TabName = "<None Specified>" });
             }
             tabs.AddRange(DataContext.Instance().GetRepository<TabInfo>()
                 .Find("WHERE PortalID = @0 AND IsDeleted = 0 AND TabID <> @1 ORDER BY TabID", portalId, excludeTabId)

@@ -13,10 +13,7 @@ namespace DotNetNuke.Entities.Users
     public class UserInfo
     {
         public int UserID { get; set; } = -1;
-        public int PortalID { get; set; }
         public string Username { get; set; } = string.Empty;
-        public string DisplayName { get; set; } = string.Empty;
-        public string Email { get; set; } = string.Empty;
         public bool IsSuperUser { get; set; }
         /// <summary>
         /// The names of the user's roles.

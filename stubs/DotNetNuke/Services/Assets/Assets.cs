@@ -11,7 +11,6 @@ namespace DotNetNuke.Services.Assets
     public enum SubfolderFilter
     {
         ExcludeSubfolders,
-        IncludeSubfoldersFilesOnly,
         IncludeSubfoldersFolderStructure
     }
 

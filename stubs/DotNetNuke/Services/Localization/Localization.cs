@@ -98,9 +98,7 @@ namespace DotNetNuke.Services.Localization
 
         public enum CustomizedLocale
         {
-            None,
-            Portal,
-            Host
+            None
         }
 
         public static LocalizationProvider Instance { get; } = new LocalizationProvider();

@@ -19,7 +19,6 @@ namespace DotNetNuke.Services.Mail
 
     public enum MailFormat
     {
-        Text,
         Html
     }
 

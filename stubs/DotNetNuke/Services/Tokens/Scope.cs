@@ -3,7 +3,6 @@ namespace DotNetNuke.Services.Tokens
 {
     public enum Scope
     {
-        NoSettings,
         DefaultSettings
     }
 }

@@ -8,10 +8,8 @@ namespace DotNetNuke.Entities.Modules.Actions
     {
         public ModuleAction(int id)
         {
-            ID = id;
         }
 
-        public int ID { get; set; }
         public string Title { get; set; }
         public string Url { get; set; }
         public bool NewWindow { get; set; }
