@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace NorteNor.Tests
@@ -45,6 +46,32 @@ namespace NorteNor.Tests
             Assert.Contains("<td>Ann &amp; Bob</td>", mail.Body);
             Assert.Contains("Record: #" + recordId, mail.Body);
             Assert.Contains("IP address: 127.0.0.1", mail.Body);
+        }
+
+        /// <summary>
+        /// Issue 12: a visitor's "@" reaches the mail's Razor after the tokens are replaced, and [Setting#...] is
+        /// replaced for every setting, JSON ones too: the confirmation and both mails still come.
+        /// </summary>
+        [Fact]
+        public void VisitorAtSignAndJsonSettingTokensStillConfirmAndMail()
+        {
+            int id = NewForm(new Dictionary<string, string>
+            {
+                { "Greeting", "Hi team" },
+                { "Tags", "[\"a\"]" },
+                { "Confirmation", "[{\"type\":\"message\",\"message\":\"[Setting#Greeting]|[Setting#Tags]\"}]" }
+            });
+            TestSite.Execute("INSERT INTO NorteNor_FormBuilder_MailTemplate (PortalId, FormId, Name, MailTo, MailSubject, MailBody, Status) VALUES (0, @0, 'Team', 'team@example.com', @1, '[Setting#Greeting] [Record#AllData]', 1)", id, _subject + " team");
+            JObject json = SubmitFormTests.Submit(id, SubmitFormTests.Fields(id, "@bob (")).Json;
+
+            Assert.True((bool)json["success"], (string)json["msg"]);
+            string[] confirmation = ((string)json["msg"]).Split('|');
+            Assert.Equal("Hi team", confirmation[0]);
+            Assert.Equal(new JArray("a"), JArray.Parse(confirmation[1]));
+            List<TestSite.SentMail> mails = TestSite.WaitForMails(2, m => m.Subject.StartsWith(_subject));
+            Assert.Equal(2, mails.Count);
+            Assert.All(mails, m => Assert.Contains("<td>@bob (</td>", m.Body));
+            Assert.Contains("Hi team", mails.Single(m => m.Subject == _subject + " team").Body);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 // Job 7: mail templates per form (FormMail controller) and the module's named templates (Admin controller).
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -105,6 +106,25 @@ namespace NorteNor.Tests
             Post("Admin", "SaveMailTemplate", null, "Name", "Notice.Default", "MailTo", "a@example.com", "MailSubject", "Changed", "MailBody", "B");
             var row = TestSite.Rows("SELECT Id, FormId, MailSubject FROM NorteNor_FormBuilder_MailTemplate").Single();
             Assert.Equal(new JObject { ["Id"] = (long)(int)saved["Id"], ["FormId"] = 0L, ["MailSubject"] = "Changed" }, row, JToken.EqualityComparer);
+        }
+
+        /// <summary>
+        /// Issue 13: a missing text is written for the request's language, and read back in it once translated;
+        /// without a language the portal's default text stays.
+        /// </summary>
+        [Fact]
+        public void TextsAreWrittenAndReadInTheRequestsLanguage()
+        {
+            string file = TestSite.ModuleFolder + "App_LocalResources/FormMail.fr-FR.resx";
+            File.Delete(file);
+            File.Delete(TestSite.ModuleFolder + "App_LocalResources/FormMail.resx");
+            string Ask(string query) => (string)Post("FormMail", "ChangeStatus", query, "Id", "0")["msg"];
+
+            Assert.Equal("Invalid form request parameters", Ask("language=fr-FR"));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<value>Invalid form request parameters</value>", "<value>Paramètres invalides</value>"));
+            File.SetLastWriteTimeUtc(file, System.DateTime.UtcNow.AddSeconds(2));
+            Assert.Equal("Paramètres invalides", Ask("language=fr-FR"));
+            Assert.Equal("Invalid form request parameters", Ask(null));
         }
     }
 }

@@ -142,8 +142,8 @@ namespace NorteNor.Tests
 
         /// <summary>
         /// Sets HttpContext.Current to a request for url (path?query) as the site gets it: method, the dnnuser cookie
-        /// for user, further cookies, headers, a form body (url-encoded, or multipart when files are given); with a
-        /// signed-in user the principal is set as the site's Application_AuthenticateRequest does.
+        /// for user, further cookies, headers, a form body (url-encoded, or multipart when files are given); the culture is set
+        /// by the site's own request start, and with a signed-in user the principal as its Application_AuthenticateRequest does.
         /// </summary>
         public static HttpContext Request(string url, string user = null, string method = null, IDictionary<string, string> form = null,
             IEnumerable<Upload> files = null, IDictionary<string, string> cookies = null, IDictionary<string, string> headers = null, string json = null)
@@ -151,6 +151,7 @@ namespace NorteNor.Tests
             var worker = new WorkerRequest(url, method ?? (form != null || files != null || json != null ? "POST" : "GET"), form, files, cookies, user, headers, json);
             var context = new HttpContext(worker);
             HttpContext.Current = context;
+            DotNetNuke.Site.Global.SetRequestCulture(context);
             UserInfo u = UserController.GetCurrentUserInfo();
             if (u.UserID > 0)
             {

@@ -22,7 +22,16 @@ namespace NorteNor.FormBuilder
             {
                 return "";
             }
-            var template = _Templates.GetOrAdd(Source, s => Template.Compile<dynamic>(s));
+            ITemplate<object> template;
+            try
+            {
+                template = _Templates.GetOrAdd(Source, s => Template.Compile<dynamic>(s));
+            }
+            catch (InvalidOperationException)
+            {
+                //not a valid template (parse or compile error): the source is given back as it stands
+                return Source;
+            }
             return template.Render(ToDynamic(model));
         }
 

@@ -1,11 +1,13 @@
-// Stand-in for DotNetNuke: the host application's start (install script, route mappers, view engine) and its signed-in user.
+// Stand-in for DotNetNuke: the host application's start (install script, route mappers, view engine), each request's culture and its signed-in user.
 using DotNetNuke.Data;
+using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Users;
 using DotNetNuke.Web.Api;
 using DotNetNuke.Web.Mvc.Framework;
 using DotNetNuke.Web.Mvc.Routing;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -41,6 +43,29 @@ namespace DotNetNuke.Site
 
             ViewEngines.Engines.Clear();
             ViewEngines.Engines.Add(new ModuleViewEngine());
+        }
+
+        protected void Application_BeginRequest(object sender, EventArgs e)
+        {
+            SetRequestCulture(HttpContext.Current);
+        }
+
+        /// <summary>
+        /// As DNN's page does for all it hosts: the request's "language" (query string), else the portal's default
+        /// language, becomes the thread's culture and UI culture; an unknown culture name keeps the portal's default.
+        /// </summary>
+        public static void SetRequestCulture(HttpContext context)
+        {
+            CultureInfo culture = CultureInfo.GetCultureInfo(PortalController.Instance.GetCurrentPortalSettings().DefaultLanguage);
+            try
+            {
+                if (!string.IsNullOrEmpty(context.Request.QueryString["language"]))
+                    culture = CultureInfo.GetCultureInfo(context.Request.QueryString["language"]);
+            }
+            catch (CultureNotFoundException)
+            {
+            }
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = culture;
         }
 
         protected void Application_AuthenticateRequest(object sender, EventArgs e)

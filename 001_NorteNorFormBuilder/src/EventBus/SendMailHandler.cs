@@ -210,12 +210,11 @@ namespace NorteNor.FormBuilder.EventBus
         public async Task CreateAndSendMail(MailTemplateModel Template)
         {
 
-            //第一步 解析成可发送的邮件内容
-
-            var Email = await this.CreateMailHtml(Template);
-            //第二步 发送邮件
             try
             {
+                //第一步 解析成可发送的邮件内容
+                var Email = await this.CreateMailHtml(Template);
+                //第二步 发送邮件
                 var Exception = await NetHelper.SendMailAsync(Email).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(Exception))
                 {

@@ -107,7 +107,7 @@ namespace NorteNor.FormBuilder.EventBus
                 {
                     for (var i = 0; i < Templates.Length; i++)
                     {
-                        Templates[i] = Templates[i].ReplaceIgnoreCase("[Setting#" + item.Key + "]", Args.FormSettings.GetValue(item.Key, ""));
+                        Templates[i] = Templates[i].ReplaceIgnoreCase("[Setting#" + item.Key + "]", Convert.ToString(item.Value));
                     }
 
                 }
