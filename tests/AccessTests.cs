@@ -2,8 +2,8 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Text;
 using System.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace NorteNor.Tests
@@ -57,12 +57,12 @@ namespace NorteNor.Tests
         [Fact]
         public void An_exception_in_an_API_action_comes_back_as_JSON()
         {
-            var content = new StringContent("{\"Host\":null}", Encoding.UTF8, "application/json");
-            HttpResponseMessage response = TestSite.Api(HttpMethod.Post, "Setting/Modify?moduleid=1&tabid=1&Prefix=Mail", "admin", content);
+            HttpResponseMessage response = TestSite.Api(HttpMethod.Get, "File/GetList?moduleid=1&tabid=1&PageSize=0", "admin");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var json = response.Json();
             Assert.False((bool)json["success"]);
-            Assert.Equal("System.NullReferenceException", (string)json["data"]["ClassName"]);
+            Assert.NotEmpty((string)json["msg"]);
+            Assert.Equal(JTokenType.Null, json["data"].Type);   // its message, not the exception with its stack
         }
     }
 }

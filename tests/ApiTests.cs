@@ -1,6 +1,7 @@
 // Jobs 10 (uploaded media, Web API File) and 11 (module settings, Web API Setting), dispatched in memory.
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using DotNetNuke.Services.FileSystem;
@@ -21,8 +22,8 @@ namespace NorteNor.Tests
 
         private static string Uploads => TestSite.PortalFolder + "NorteNor.FormBuilder/Uploads/";
 
-        private static JObject Call(HttpMethod method, string action, string query, string json = null) =>
-            TestSite.Api(method, action + "?" + Module + (query == "" ? "" : "&" + query), "admin",
+        private static JObject Call(HttpMethod method, string action, string query, string json = null, string user = "admin") =>
+            TestSite.Api(method, action + "?" + Module + (query == "" ? "" : "&" + query), user,
                 json == null ? null : new StringContent(json, Encoding.UTF8, "application/json")).Json();
 
         private static JObject Upload(string action, string fileName) =>
@@ -92,8 +93,14 @@ namespace NorteNor.Tests
             var mail = Call(HttpMethod.Get, "Setting/GetDictList", "Prefix=Mail")["data"];
             Assert.Equal(new JObject { ["Host"] = "smtp.example.com", ["Port"] = "25" }, mail, JToken.EqualityComparer);
 
+            // Schedules and host settings are the host's: an administrator is refused and nothing is saved.
+            var refused = TestSite.Api(HttpMethod.Post, "Setting/ModifyScheduler?" + Module + "&Prefix=Scheduler", "admin",
+                new StringContent("{\"ExpireCheckEnable\":true}", Encoding.UTF8, "application/json"));
+            Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+            Assert.Empty(TestSite.Rows("SELECT ScheduleID FROM Schedule"));
+
             Call(HttpMethod.Post, "Setting/ModifyScheduler", "Prefix=Scheduler",
-                "{\"ExpireCheckEnable\":true,\"ExpireCheckTimeLapse\":5,\"ExpireCheckMeasurement\":\"h\",\"ExpireNotifyEnable\":true,\"Secret\":\"s3cret\"}");
+                "{\"ExpireCheckEnable\":true,\"ExpireCheckTimeLapse\":5,\"ExpireCheckMeasurement\":\"h\",\"ExpireNotifyEnable\":true,\"Secret\":\"s3cret\"}", "host");
             var schedules = TestSite.Rows("SELECT TypeFullName, Enabled, TimeLapse, TimeLapseMeasurement FROM Schedule ORDER BY ScheduleID");
             Assert.Equal(new[]
             {
@@ -108,8 +115,8 @@ namespace NorteNor.Tests
         [Fact]
         public void ModifyScheduler_updates_the_existing_schedule()
         {
-            Call(HttpMethod.Post, "Setting/ModifyScheduler", "Prefix=Scheduler", "{\"ExpireCheckEnable\":true}");
-            Call(HttpMethod.Post, "Setting/ModifyScheduler", "Prefix=Scheduler", "{\"ExpireCheckEnable\":false,\"ExpireCheckTimeLapse\":30}");
+            Call(HttpMethod.Post, "Setting/ModifyScheduler", "Prefix=Scheduler", "{\"ExpireCheckEnable\":true}", "host");
+            Call(HttpMethod.Post, "Setting/ModifyScheduler", "Prefix=Scheduler", "{\"ExpireCheckEnable\":false,\"ExpireCheckTimeLapse\":30}", "host");
             var row = TestSite.Rows("SELECT Enabled, TimeLapse FROM Schedule WHERE TypeFullName LIKE '%ExpireCheck%'").Single();
             Assert.Equal("0 30", string.Join(" ", row.Values()));
         }

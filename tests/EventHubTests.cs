@@ -5,6 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Web;
+using NorteNor.FormBuilder;
+using NorteNor.FormBuilder.Controller;
+using NorteNor.FormBuilder.EventBus;
+using NorteNor.FormBuilder.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -103,6 +107,28 @@ namespace NorteNor.Tests
             List<TestSite.SentMail> mails = TestSite.WaitForMails(sent ? 2 : 1, m => m.Subject.StartsWith(_subject));
             Assert.Equal(sent ? 2 : 1, mails.Count);
             Assert.Equal(sent, mails.Any(m => m.Receivers.SequenceEqual(new[] { "rule@example.com" })));
+        }
+
+        /// <summary>The mail handler's task ends when its mails are sent, not before.</summary>
+        [Fact]
+        public void MailHandlerEndsWhenItsMailsAreSent()
+        {
+            int id = NewForm();
+            var record = new RecordModel { PortalId = 0, FormId = id, UserId = -1, Status = RecordStatus.Normal, IpAddress = "127.0.0.1", CreatedTime = DateTime.UtcNow };
+            RecordRepository.Instance.Add(record);
+            var controller = TestSite.Controller<FormBuilderController>("FormBuilder", "SubmitForm");
+            new SendMailHandler().HandleAsync(new SubmitFormTinyMessageArgs
+            {
+                Controller = controller,
+                SubmitForm = FormRepository.Instance.Get(0, id),
+                SubmitRecord = record,
+                SubmitRecordDatas = new List<RecordDataModel>(),
+                FormSettings = FormConfigRepository.Instance.GetSettingByFormId(0, id),
+                FormConfigs = FormConfigRepository.Instance.GetDictsByFormId(0, id),
+                PortalSettings = controller.PortalSettings,
+                MailSettings = controller.MailSettings,
+            }).Wait();
+            Assert.Single(TestSite.WaitForMails(1, m => m.Subject.StartsWith(_subject), 0, 0));
         }
 
         [Theory]

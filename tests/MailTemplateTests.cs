@@ -118,12 +118,15 @@ namespace NorteNor.Tests
             string file = TestSite.ModuleFolder + "App_LocalResources/FormMail.fr-FR.resx";
             File.Delete(file);
             File.Delete(TestSite.ModuleFolder + "App_LocalResources/FormMail.resx");
+            File.Delete(TestSite.ModuleFolder + "App_LocalResources/FormMail.xx-ZZ.resx");
             string Ask(string query) => (string)Post("FormMail", "ChangeStatus", query, "Id", "0")["msg"];
 
             Assert.Equal("Invalid form request parameters", Ask("language=fr-FR"));
             File.WriteAllText(file, File.ReadAllText(file).Replace("<value>Invalid form request parameters</value>", "<value>Paramètres invalides</value>"));
             File.SetLastWriteTimeUtc(file, System.DateTime.UtcNow.AddSeconds(2));
             Assert.Equal("Paramètres invalides", Ask("language=fr-FR"));
+            Assert.Equal("Invalid form request parameters", Ask("language=xx-ZZ"));
+            Assert.False(File.Exists(TestSite.ModuleFolder + "App_LocalResources/FormMail.xx-ZZ.resx"));   // no culture, no file
             Assert.Equal("Invalid form request parameters", Ask(null));
         }
     }

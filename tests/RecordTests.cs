@@ -114,5 +114,13 @@ namespace NorteNor.Tests
             var model = (RecordDetailsUIOutput)((ViewResult)Controller("Details").Details(99)).Model;
             Assert.Null(model.RecordItem);
         }
+
+        [Fact]
+        public void Details_of_a_record_whose_user_is_gone_show_no_name()
+        {
+            TestSite.Execute("DELETE FROM Users WHERE UserID = 3");
+            var model = (RecordDetailsUIOutput)((ViewResult)Controller("Details").Details(1)).Model;
+            Assert.Equal("--", model.RecordItem.UserName);
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using HtmlAgilityPack;
+using NorteNor.FormBuilder;
 using NorteNor.FormBuilder.Controller;
 using NorteNor.FormBuilder.Models;
 using Newtonsoft.Json.Linq;
@@ -135,6 +136,23 @@ namespace NorteNor.Tests
             Assert.Empty(TestSite.Rows("SELECT Id FROM NorteNor_FormBuilder_RecordData"));
         }
 
+        /// <summary>
+        /// A solved image captcha is taken once: the submission expires its cookie, whose hash the visitor cannot make.
+        /// </summary>
+        [Fact]
+        public void SolvedCaptchaIsTakenOnce()
+        {
+            int id = NewForm(null, ",{\"Name\":\"captcha_ID_4\",\"Type\":\"captcha\"}");
+            string cookie = TestSite.Mvc("FormBuilder", "CaptchaImage", "FormId=" + id).Cookies["captcha" + id];
+            string guid = (string)TestSite.Rows("SELECT SettingValue FROM HostSettings WHERE SettingName = 'GUID'").Single()["SettingValue"];
+            Dictionary<string, string> fields = Fields(id, "Ann");
+            fields["ImageRecaptcha_Encoded"] = Enumerable.Range(0, 82).Select(n => n.ToString()).Single(n => (n + guid).StringToMD5() == cookie);
+
+            TestSite.Response r = Submit(id, fields, new Dictionary<string, string> { { "captcha" + id, cookie } });
+            Assert.True((bool)r.Json["success"], (string)r.Json["msg"]);
+            Assert.Equal("", r.Cookies["captcha" + id]);
+        }
+
         [Theory]
         [InlineData("empty post", "The form information you submitted is empty")]
         [InlineData("inactive form", "The form does not exist or is disabled.")]
@@ -147,6 +165,7 @@ namespace NorteNor.Tests
         [InlineData("blocked mail", "Form submission has been blocked")]
         [InlineData("blocked keyword", "Form submission has been blocked")]
         [InlineData("expired licence", "Module authorization has expired.")]
+        [InlineData("preview by a user", "You don't have permission.")]   // only editors may skip the checks
         public void RefusedSubmissionsStoreNothing(string refusal, string message)
         {
             var settings = new Dictionary<string, string>
@@ -186,6 +205,8 @@ namespace NorteNor.Tests
 
             TestSite.Response r = refusal == "empty post"
                 ? TestSite.Mvc("FormBuilder", "SubmitForm", "FormId=" + id, method: "POST")
+                : refusal == "preview by a user"
+                ? TestSite.Mvc("FormBuilder", "SubmitForm", "FormId=" + id + "&HasAdminPage=true", "user", fields)
                 : Submit(id, fields, cookies, null, beforePost);
 
             Assert.False((bool)r.Json["success"]);

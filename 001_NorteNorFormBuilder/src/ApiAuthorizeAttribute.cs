@@ -79,11 +79,12 @@ namespace NorteNor.FormBuilder
         {
             get
             {
-                // Fetches the current user on every read; the backing field is overwritten each
-                // time.
-                _currentUser = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
+                // Fetches the current user on every read and returns that request's user, not the
+                // backing field, which another request on this shared attribute may overwrite.
+                var user = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
+                _currentUser = user;
 
-                return _currentUser;
+                return user;
             }
             set => _currentUser = value;
         }
@@ -193,7 +194,6 @@ namespace NorteNor.FormBuilder
                         code = (int)HttpStatusCode.OK,
                         success = false,
                         msg = ex.Message,
-                        data = ex,
                     })),
                     StatusCode = HttpStatusCode.OK,
                 };

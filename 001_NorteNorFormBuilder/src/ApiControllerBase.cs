@@ -323,7 +323,8 @@ namespace NorteNor.FormBuilder
 
         private void SetLang(string key, string value, string ResourceFilePath)
         {
-            var _Language = this.Language;
+            // The culture the text was looked up in, which the site has checked; not the raw request value.
+            var _Language = System.Globalization.CultureInfo.CurrentUICulture.Name;
             // The save runs once and blocks until done. The path is mapped before, on the request
             // thread: under Mono HostingEnvironment.MapPath gives null without an HTTP context.
             var LanguagesFile = HostingEnvironment.MapPath(ResourceFilePath).GetFileInfo().Directory;

@@ -36,7 +36,6 @@ namespace NorteNor.FormBuilder
 
                 HttpStatusCode statusCode = actionExecutedContext.Response?.StatusCode ?? HttpStatusCode.InternalServerError;
                 string message = exception.GetType().Name + ": " + exception.Message;
-                object err = exception;
                 if (exception is NotImplementedException)
                 {
                     statusCode = HttpStatusCode.NotImplemented;
@@ -60,7 +59,7 @@ namespace NorteNor.FormBuilder
 
                 actionExecutedContext.Response = new HttpResponseMessage()
                 {
-                    Content = new StringContent(Json.ToJson(new RESTfulResult() { code = (int)statusCode, success = false, msg = message, data = err })),
+                    Content = new StringContent(Json.ToJson(new RESTfulResult() { code = (int)statusCode, success = false, msg = message })),
                     StatusCode = HttpStatusCode.OK,
                     ReasonPhrase = Localization.GetString(MessageKey, ResourceFLile)
                 };

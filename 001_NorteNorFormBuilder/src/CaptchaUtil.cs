@@ -134,7 +134,7 @@ namespace NorteNor.FormBuilder
                     image.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
                     gs.Dispose();
                     image.Dispose();
-                    return ms.GetBuffer();
+                    return ms.ToArray();
                 }
             }
         }

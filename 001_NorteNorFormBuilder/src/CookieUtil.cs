@@ -56,13 +56,12 @@ namespace NorteNor.FormBuilder
         {
             try
             {
-                // Any exception while reading or converting returns default(T), not the caller's
-                // fallback value.
+                // Any exception while reading or converting returns the caller's fallback value.
                 return Context.Request.Cookies.GetValue<T>(somekey, value);
             }
             catch (Exception)
             {
-                return default;
+                return value;
             }
         }
 
@@ -73,6 +72,8 @@ namespace NorteNor.FormBuilder
         public void Del(string somekey)
         {
             Context.Response.Cookies.Remove(somekey);
+            // An expired cookie of the same name makes the browser drop the one it keeps.
+            Context.Response.Cookies.Add(new HttpCookie(somekey) { Expires = DateTime.Now.AddDays(-1) });
         }
     }
 }

@@ -96,10 +96,11 @@ namespace NorteNor.FormBuilder
                         if (createColumn)
                         {
                             //需要创建列
-                            column = new DataColumn(name, pi.PropertyType);
+                            // A nullable property gets a column of its underlying type; a null is stored as DBNull.
+                            column = new DataColumn(name, Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType);
                             dt.Columns.Add(column);
                         }
-                        row[name] = pi.GetValue(item, null);
+                        row[name] = pi.GetValue(item, null) ?? DBNull.Value;
                     }
                 }
                 if (createColumn)

@@ -105,7 +105,8 @@ namespace NorteNor.FormBuilder
 
         private void SetLang(string key, string value, string ResourceFilePath)
         {
-            string _Language = Language;
+            // The culture the text was looked up in, which the site has checked; not the raw request value.
+            string _Language = System.Globalization.CultureInfo.CurrentUICulture.Name;
             Parallel.For(0, 1, x =>
             {
                 var folder = this.Server.MapPath(ResourceFilePath).GetFileInfo().Directory;

@@ -328,7 +328,8 @@ namespace NorteNor.FormBuilder
 
         private void SetLang(string key, string value, string ResourceFilePath)
         {
-            var _Language = this.Language;
+            // The culture the text was looked up in, which the site has checked; not the raw request value.
+            var _Language = System.Globalization.CultureInfo.CurrentUICulture.Name;
             // Parallel.For over the single index 0 runs the save once and blocks until it
             // finishes. The language is read beforehand, outside the loop body.
             Parallel.For(0, 1, x =>

@@ -83,10 +83,9 @@ namespace NorteNor.FormBuilder
 
         private string GenerateUrl(string actionName, string controllerName, RouteValueDictionary routeValues)
         {
-            // Only the controller context supplied through the RequestContext constructor is used
-            // here; with the ViewContext constructors _controller is never set, so a null
-            // controllerName cannot be resolved from it.
-            routeValues["controller"] = controllerName ?? _controller.ControllerContext?.RouteData.Values["controller"];
+            // A null controllerName is taken from the controller's context, or with the ViewContext
+            // constructors (no controller) from the view's.
+            routeValues["controller"] = controllerName ?? (_controller?.ControllerContext ?? _viewContext)?.RouteData.Values["controller"];
             routeValues["action"] = actionName;
 
             // Values the caller already supplied win; language, moduleid and tabid are filled in
@@ -139,7 +138,7 @@ namespace NorteNor.FormBuilder
 
         private string ApiUrl(string actionName, string controllerName, RouteValueDictionary routeValues)
         {
-            routeValues["controller"] = controllerName ?? _controller.ControllerContext?.RouteData.Values["controller"];
+            routeValues["controller"] = controllerName ?? (_controller?.ControllerContext ?? _viewContext)?.RouteData.Values["controller"];
             routeValues["action"] = actionName;
 
             if (!routeValues.ContainsKey("Language"))

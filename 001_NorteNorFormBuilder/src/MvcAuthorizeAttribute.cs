@@ -20,7 +20,6 @@ namespace NorteNor.FormBuilder
     /// </summary>
     public class MvcAuthorizeAttribute : AuthorizeAttributeBase
     {
-        private ModuleInfo _module;
         public MvcAuthorizeAttribute()
         {
             AccessLevel = SecurityAccessLevel.Edit;
@@ -51,7 +50,6 @@ namespace NorteNor.FormBuilder
         /// EDIT=编辑权限
         /// </summary>
         public string PermissionKey { get; set; }
-        private ModuleUrlHelper _DnnUrl;
         public override void OnAuthorization(AuthorizationContext filterContext)
         {
             var dnnController = filterContext.Controller as DnnController;
@@ -62,9 +60,8 @@ namespace NorteNor.FormBuilder
                 throw new InvalidOperationException("This attribute can only be applied to Controllers that implement IDnnController");
             }
 
-            // The module and URL helper must be set before the access check, which reads _module.
-            _module = dnnController.ModuleContext.Configuration;
-            _DnnUrl = new ModuleUrlHelper(filterContext.RequestContext, dnnController);
+            // The URL helper is this request's own: the attribute instance is shared by concurrent requests.
+            var _DnnUrl = new ModuleUrlHelper(filterContext.RequestContext, dnnController);
 
             base.OnAuthorization(filterContext);
             if (!this.HasPowerAccess(filterContext))
@@ -85,7 +82,7 @@ namespace NorteNor.FormBuilder
             }
         }
 
-        protected bool HasModuleAccess()
+        protected bool HasModuleAccess(ModuleInfo _module)
         {
             return ModulePermissionController.HasModuleAccess(this.AccessLevel, this.PermissionKey, _module);
         }
@@ -100,7 +97,7 @@ namespace NorteNor.FormBuilder
             // Check if admin
             if (HasAdmin(DnnController.ModuleContext.PortalSettings.UserInfo)) return true;
             // Check if have permission
-            if (HasModuleAccess()) return true;
+            if (HasModuleAccess(DnnController.ModuleContext.Configuration)) return true;
 
             return result;
         }

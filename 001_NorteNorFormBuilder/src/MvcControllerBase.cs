@@ -314,7 +314,8 @@ namespace NorteNor.FormBuilder
         private void SetLang(string key, string value, string ResourceFilePath)
         {
             //临时存储当前语言版本
-            var _Language = Language;
+            // The culture the text was looked up in, which the site has checked; not the raw request value.
+            var _Language = System.Globalization.CultureInfo.CurrentUICulture.Name;
             // Parallel.For over 0..1 runs the body exactly once and returns only after it
             // completes. Language is read beforehand, on the request thread.
             Parallel.For(0, 1, (x) =>

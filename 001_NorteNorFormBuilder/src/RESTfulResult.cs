@@ -39,9 +39,10 @@ namespace NorteNor.FormBuilder
     public class RESTfulResult<T> : RESTfulResult
     {
         /// <summary>
-        /// Hides the base data with a typed one. JsonProperty keeps the JSON name "data".
+        /// Hides the base data with a typed one kept in the base data, which ExecuteResult checks.
+        /// JsonProperty keeps the JSON name "data".
         /// </summary>
         [JsonProperty(PropertyName = "data")]
-        new public T data { get; set; }
+        new public T data { get => (T)(base.data ?? default(T)); set => base.data = value; }
     }
 }

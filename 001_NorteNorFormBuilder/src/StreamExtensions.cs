@@ -29,7 +29,13 @@ namespace NorteNor.FormBuilder
         public static byte[] ToBytes(this Stream stream)
         {
             var buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
+            // Reads from the start until the buffer is full: one Read may return fewer bytes.
+            int offset = 0, read;
+            stream.Seek(0, SeekOrigin.Begin);
+            while (offset < buffer.Length && (read = stream.Read(buffer, offset, buffer.Length - offset)) > 0)
+            {
+                offset += read;
+            }
             // Rewinds so the stream can be read again. Length requires a seekable stream.
             stream.Seek(0, SeekOrigin.Begin);
             return buffer;

@@ -2,6 +2,7 @@ using NorteNor.FormBuilder.Components;
 using DotNetNuke.Entities.Controllers;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Framework;
+using DotNetNuke.Security;
 using DotNetNuke.Services.Scheduling;
 using DotNetNuke.Services.Tokens;
 using System;
@@ -19,12 +20,12 @@ namespace NorteNor.FormBuilder.Api
         public RESTfulResult Modify([FromBody()] Dictionary<string, object> FormData, string Prefix)
         {
             // Each key is saved as "Prefix.key"; with Prefix "Mail" and key "Host" the setting
-            // name is "Mail.Host". A null value in FormData throws on ToString.
+            // name is "Mail.Host". A null value is saved as an empty string.
             if (FormData != null && FormData.Count > 0)
             {
                 foreach (string key in FormData.Keys)
                 {
-                    ModuleController.Instance.UpdateModuleSetting(ModuleId, Prefix + "." + key, FormData[key].ToString());
+                    ModuleController.Instance.UpdateModuleSetting(ModuleId, Prefix + "." + key, Convert.ToString(FormData[key]));
                 }
                 // Cache is cleared so the returned ActiveModule.ModuleSettings and later reads see
                 // the new values.
@@ -42,9 +43,9 @@ namespace NorteNor.FormBuilder.Api
             Dictionary<string, object> _Dict = new Dictionary<string, object>();
             foreach (string key in ActiveModule.ModuleSettings.Keys)
             {
-                // Plain StartsWith, so Prefix "Mail" also matches keys like "MailBox.x";
+                // Only keys of this group ("Prefix."), so Prefix "Mail" leaves "MailBox.x" out;
                 // RemoveNormal then strips "Prefix." from the key.
-                if (key.StartsWith(Prefix))
+                if (key.StartsWith(Prefix + "."))
                 {
                     _Dict.Add(key.RemoveNormal(Prefix + "."), ActiveModule.ModuleSettings[key]);
                 }
@@ -56,13 +57,14 @@ namespace NorteNor.FormBuilder.Api
             };
         }
         [System.Web.Http.HttpPost()]
+        [ApiAuthorize(SecurityAccessLevel.Host)]
         public RESTfulResult ModifyScheduler([FromBody()] Dictionary<string, object> FormData, string Prefix)
         {
             if (FormData != null && FormData.Count > 0)
             {
                 foreach (string key in FormData.Keys)
                 {
-                    ModuleController.Instance.UpdateModuleSetting(ModuleId, Prefix + "." + key, FormData[key].ToString());
+                    ModuleController.Instance.UpdateModuleSetting(ModuleId, Prefix + "." + key, Convert.ToString(FormData[key]));
                 }
                 // Cache must be cleared before the GetSetting calls below so they read the values
                 // just saved.

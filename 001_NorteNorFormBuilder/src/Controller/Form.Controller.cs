@@ -159,8 +159,13 @@ namespace NorteNor.FormBuilder.Controller
             }
             catch (Exception ex)
             {
-                // If the template step fails, the form already saved is not rolled back. The error
-                // is still returned even though the form exists.
+                // If the template step fails, the form already saved is removed again, so the error
+                // leaves no form behind and a retry makes no duplicate.
+                if (formModel.Id > 0)
+                {
+                    _formRepository.Delete(formModel);
+                    PortalController.UpdatePortalSetting(PortalId, "FormBuilder-Forms", _formRepository.GetSimpleFormsToJson(PortalId, TabId, ModuleId));
+                }
                 return Error(Lang("Added Exception:") + ex.Message);
             }
 
@@ -280,8 +285,7 @@ namespace NorteNor.FormBuilder.Controller
                 if (form.Status == FormStatus.Trash)
                 {
                     // A hard delete removes the form, its records and its configs. Mail templates
-                    // are left in place. The portal setting is refreshed only here, not when a
-                    // form is moved to Trash.
+                    // are left in place.
                     _formRepository.Delete(form);
                     _recordRepository.DeleteByFormId(form.PortalId, form.Id);
                     _formConfigRepository.DeleteByFormId(PortalId, form.Id);
@@ -294,6 +298,7 @@ namespace NorteNor.FormBuilder.Controller
                     form.Status = FormStatus.Trash;
                     form.UpdatedTime = xUserTime.UtcTime();
                     _formRepository.Update(form);
+                    PortalController.UpdatePortalSetting(PortalId, "FormBuilder-Forms", _formRepository.GetSimpleFormsToJson(PortalId, TabId, ModuleId));
 
                     return Success(Lang("Move form succeeded."), form);
                 }

@@ -124,7 +124,7 @@ namespace NorteNor.FormBuilder.Controller
             {
                 return Error(Lang("Form control is not configured."));
             }
-            if (User.UserID <= 0 && HasAdminPage & !HasEdit)
+            if (HasAdminPage && !HasEdit)
             {
                 return Error(Lang("You don't have permission."));
             }
@@ -228,7 +228,7 @@ namespace NorteNor.FormBuilder.Controller
                         }
                         else if (item.GetValue<string>("type", "") == "redirect")
                         {
-                            string queryString = new TemplateTokenHandler().HandleAsync(eventMessage, item.GetValue<string>("queryString", message)).FirstOrDefault();
+                            string queryString = new TemplateTokenHandler().HandleAsync(eventMessage, item.GetValue<string>("queryString", "")).FirstOrDefault();
                             item.Set("queryString", queryString);
                         }
                     }
@@ -417,6 +417,8 @@ namespace NorteNor.FormBuilder.Controller
                     }
                     else
                     {
+                        // The day-old rules stand until a download replaces them.
+                        RuleData = blockFile.ReadAllText();
                         using (var client = new WebClient())
                         {
                             try
@@ -477,7 +479,9 @@ namespace NorteNor.FormBuilder.Controller
                 if (!EncodedResponse.IsNullOrWhiteSpace())
                 {
                     var _formValidateCodeToken = new CookieUtil(Context).Get<string>(string.Format("captcha{0}", FormItem.Id), "");
-                    if (_formValidateCodeToken.IsNullOrWhiteSpace() || _formValidateCodeToken.ToLower() != EncodedResponse.ToLower().StringToMD5().ToLower())
+                    // The answer is checked once: its cookie is expired, so a new image is needed for the next try.
+                    new CookieUtil(Context).Del(string.Format("captcha{0}", FormItem.Id));
+                    if (_formValidateCodeToken.IsNullOrWhiteSpace() || _formValidateCodeToken.ToLower() != (EncodedResponse.ToLower() + Host.GUID).StringToMD5().ToLower())
                     {
                         isValid = false;
                         ErrorMessage = Lang(captcha.Args.GetValue<string>("FailedText", "The CAPTCHA verification failed, try again."));
@@ -730,7 +734,7 @@ namespace NorteNor.FormBuilder.Controller
             var data = CaptchaUtil.GetCaptchaCode();
 
             var imageData = CaptchaUtil.CreateCaptchaImage(data.Item1);
-            new CookieUtil(Context).Set(string.Format("captcha{0}", GetValue<int>("FormId", 0, true)), data.Item2.ToString().StringToMD5());
+            new CookieUtil(Context).Set(string.Format("captcha{0}", GetValue<int>("FormId", 0, true)), (data.Item2.ToString() + Host.GUID).StringToMD5());
 
             return File(imageData, "image/jpeg");
         }

@@ -180,9 +180,10 @@ namespace NorteNor.FormBuilder.Controller
                         _recordRepository.Delete(PortalId, Model);
                         context.Commit();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         context.RollbackTransaction();
+                        return Error(Lang("Operation error:") + ex.Message);
                     }
                 }
             }
@@ -215,9 +216,10 @@ namespace NorteNor.FormBuilder.Controller
                     }
                     context.Commit();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     context.RollbackTransaction();
+                    return Error(Lang("Operation error:") + ex.Message);
                 }
             }
             return Success(Lang("Successfully deleted"), Ids);

@@ -39,7 +39,7 @@ namespace NorteNor.FormBuilder.Controller
             // multiply repository calls.
             config.ForType<RecordModel, RecordUIOutput>()
                 .Map(dest => dest.StatusText, src => src.Status.EnumToDescription())
-                .Map(dest => dest.UserName, src => src.UserId >= 0 ? ServiceLocator<IUserController, UserController>.Instance.GetUserById(src.PortalId, src.UserId).Username : "--")
+                .Map(dest => dest.UserName, src => src.UserId >= 0 ? (ServiceLocator<IUserController, UserController>.Instance.GetUserById(src.PortalId, src.UserId) ?? new UserInfo { Username = "--" }).Username : "--")
                 .Map(dest => dest.FormName, src => ServiceLocator<IFormRepository, FormRepository>.Instance.GetNameById(src.PortalId, src.FormId))
                 ;
         }

@@ -107,9 +107,10 @@ namespace NorteNor.FormBuilder.EventBus
                 List<MailTemplateModel> MailTemplates = DotNetNuke.Framework.ServiceLocator<IMailTemplateRepository, MailTemplateRepository>.Instance.GetMailTemplatesByFormId(Args.SubmitForm.PortalId, Args.SubmitForm.Id, true);
                 if (MailTemplates != null && MailTemplates.Count > 0)
                 {
+                    // Awaits every template's mails, so HandleAsync ends when they are sent.
                     await Task.Run(() =>
                     {
-                        MailTemplates.ForEach(async mt =>
+                        return Task.WhenAll(MailTemplates.Select(async mt =>
                         {
                             if (mt.Status)
                             {
@@ -193,7 +194,7 @@ namespace NorteNor.FormBuilder.EventBus
                                 }
                             }
 
-                        });
+                        }));
 
                     });
 
@@ -277,7 +278,7 @@ namespace NorteNor.FormBuilder.EventBus
             var rData = new EmailTagSubmitRecordOutput();
             var fData = new EmailTagSubmitFormOutput();
             //替换邮件模板中的Token为真实的值
-            if (!string.IsNullOrWhiteSpace(Subject) && !string.IsNullOrWhiteSpace(Content))
+            if (!string.IsNullOrWhiteSpace(Subject) || !string.IsNullOrWhiteSpace(Content))
             {
                 var EmailReplacedTokens = new TemplateTokenHandler().HandleAsync(Args, Subject, Content, To, Cc, Bcc, ReplyTo);
 
@@ -301,14 +302,14 @@ namespace NorteNor.FormBuilder.EventBus
 
         public void ReplaceTags(string Token, string TokenValue, params string[] Contents)
         {
-            Contents.ForEach(Content =>
+            for (int i = 0; i < Contents.Length; i++)
             {
-                if (!Content.IsNullOrWhiteSpace())
+                if (!Contents[i].IsNullOrWhiteSpace())
                 {
-                    Content = Content.ReplaceIgnoreCase(Token, TokenValue);
+                    Contents[i] = Contents[i].ReplaceIgnoreCase(Token, TokenValue);
                 }
 
-            });
+            }
         }
 
         public bool Contains(string Token, params string[] Contents)

@@ -229,14 +229,14 @@ namespace NorteNor.FormBuilder.EventBus
 
         public void ReplaceTags(string Token, string TokenValue, params string[] Contents)
         {
-            Contents.ForEach(Content =>
+            for (int i = 0; i < Contents.Length; i++)
             {
-                if (!Content.IsNullOrWhiteSpace())
+                if (!Contents[i].IsNullOrWhiteSpace())
                 {
-                    Content = Content.ReplaceIgnoreCase(Token, TokenValue);
+                    Contents[i] = Contents[i].ReplaceIgnoreCase(Token, TokenValue);
                 }
 
-            });
+            }
         }
 
         public bool Contains(string Token, params string[] Contents)

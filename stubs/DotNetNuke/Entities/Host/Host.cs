@@ -10,6 +10,7 @@ namespace DotNetNuke.Entities.Host
     /// </summary>
     public static class Host
     {
+        public static string GUID => Setting("GUID");
         public static string HostEmail => Setting("HostEmail");
         public static string SMTPServer => Setting("SMTPServer");
         /// <summary>
