@@ -79,12 +79,9 @@ namespace NorteNor.FormBuilder
         {
             get
             {
-                // Fetches the current user on every read and returns that request's user, not the
-                // backing field, which another request on this shared attribute may overwrite.
-                var user = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
-                _currentUser = user;
-
-                return user;
+                // Fetches the current user on every read. The backing field is not used: the
+                // attribute is shared by concurrent requests.
+                return ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
             }
             set => _currentUser = value;
         }
