@@ -53,7 +53,7 @@ namespace NorteNor.Tests
         }
 
         /// <summary>
-        /// Issue 12: a visitor's "@" reaches the mail's Razor after the tokens are replaced, and [Setting#...] is
+        /// A visitor's "@" reaches the mail's Razor after the tokens are replaced, and [Setting#...] is
         /// replaced for every setting, JSON ones too: the confirmation and both mails still come.
         /// </summary>
         [Fact]

@@ -109,7 +109,7 @@ namespace NorteNor.Tests
         }
 
         /// <summary>
-        /// Issue 13: a missing text is written for the request's language, and read back in it once translated;
+        /// A missing text is written for the request's language, and read back in it once translated;
         /// without a language the portal's default text stays.
         /// </summary>
         [Fact]
