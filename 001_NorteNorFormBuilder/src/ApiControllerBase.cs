@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Web;
 using DotNetNuke.Common;
 using DotNetNuke.Common.Utilities;
@@ -190,7 +191,7 @@ namespace NorteNor.FormBuilder
         {
             // The 401 travels in the result body as code; the HTTP status of the response is not
             // changed here.
-            return new RESTfulResult { success = false, msg = message, code = 401 };
+            return new RESTfulResult { success = false, msg = message, code = (int)HttpStatusCode.Unauthorized };
         }
 
 
@@ -327,12 +328,12 @@ namespace NorteNor.FormBuilder
             var _Language = System.Globalization.CultureInfo.CurrentUICulture.Name;
             // The save runs once and blocks until done. The path is mapped before, on the request
             // thread: under Mono HostingEnvironment.MapPath gives null without an HTTP context.
-            var LanguagesFile = HostingEnvironment.MapPath(ResourceFilePath).GetFileInfo().Directory;
+            var resourceDir = HostingEnvironment.MapPath(ResourceFilePath).GetFileInfo().Directory;
             Parallel.For(0, 1, x =>
             {
-                if (LanguagesFile.Exists == false)
+                if (resourceDir.Exists == false)
                 {
-                    LanguagesFile.Create();
+                    resourceDir.Create();
                 }
                 LocalizationProvider.Instance.SaveString(key, value, ResourceFilePath, _Language, this.PortalSettings, LocalizationProvider.CustomizedLocale.None, true, true);
             });

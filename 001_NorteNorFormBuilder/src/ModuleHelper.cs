@@ -336,10 +336,10 @@ namespace NorteNor.FormBuilder
             {
                 // The resource folder has to exist before SaveString writes the .resx file into
                 // it.
-                var LanguagesFile = ViewContext.HttpContext.Server.MapPath(ResourceFilePath).GetFileInfo().Directory;
-                if (LanguagesFile.Exists == false)
+                var resourceDir = ViewContext.HttpContext.Server.MapPath(ResourceFilePath).GetFileInfo().Directory;
+                if (resourceDir.Exists == false)
                 {
-                    LanguagesFile.Create();
+                    resourceDir.Create();
                 }
                 LocalizationProvider.Instance.SaveString(key, value, ResourceFilePath, _Language, ModuleContext.PortalSettings, LocalizationProvider.CustomizedLocale.None, true, true);
 

@@ -53,11 +53,11 @@ namespace NorteNor.FormBuilder
 
             // The hub is a per-request singleton, so the subscriptions below attach to the current
             // request's hub. Each constructed controller adds one more pair.
-            containerHub
+            container
                 .Register<ITinyMessengerHub, TinyMessengerHub>().AsPerRequestSingleton();
 
             //Send email
-            containerHub.Resolve<ITinyMessengerHub>()
+            container.Resolve<ITinyMessengerHub>()
                 .Subscribe<SubmitFormTinyMessageArgs>(async Args =>
                 {
                     // Every SubmitFormTinyMessageArgs published on the hub goes to both handlers.
@@ -66,7 +66,7 @@ namespace NorteNor.FormBuilder
                 });
 
             //Post to api
-            containerHub.Resolve<ITinyMessengerHub>()
+            container.Resolve<ITinyMessengerHub>()
                 .Subscribe<SubmitFormTinyMessageArgs>(async Args =>
                 {
                     await new PostFormHandler().HandleAsync(Args).ConfigureAwait(false);
@@ -79,7 +79,7 @@ namespace NorteNor.FormBuilder
         /// Static initializers run before any instance constructor, so the container is ready when
         /// the constructor registers with it.
         /// </summary>
-        protected static readonly TinyIoCContainer containerHub = TinyIoCContainer.Current;
+        protected static readonly TinyIoCContainer container = TinyIoCContainer.Current;
 
         #region Url
 
@@ -189,55 +189,50 @@ namespace NorteNor.FormBuilder
         /// </summary>
         protected virtual RESTfulResult Success(string message)
         {
-            var result = new RESTfulResult
+            return new RESTfulResult
             {
                 success = true,
                 msg = message
             };
-            return result;
         }
 
         protected virtual RESTfulResult Success(string message, Object data)
         {
-            var result = new RESTfulResult
+            return new RESTfulResult
             {
                 success = true,
                 msg = message,
                 data = data
             };
-            return result;
         }
 
         protected virtual RESTfulResult Error(string message)
         {
-            var result = new RESTfulResult
+            return new RESTfulResult
             {
                 success = false,
                 msg = message
             };
-            return result;
         }
 
         protected virtual RESTfulResult Error(string message, Object data)
         {
-            var result = new RESTfulResult
+            return new RESTfulResult
             {
                 success = false,
                 msg = message,
                 data = data
             };
-            return result;
         }
 
         protected virtual RESTfulResult UnAuthorized(string message)
         {
-            var result = new RESTfulResult
+            return new RESTfulResult
             {
                 success = false,
                 msg = message,
                 code = (int)HttpStatusCode.Unauthorized
             };
-            return result;
         }
         #endregion
 
@@ -321,12 +316,12 @@ namespace NorteNor.FormBuilder
             Parallel.For(0, 1, (x) =>
             {
                 //创建资源文件
-                DirectoryInfo GlobalDir = Server.MapPath(ResourceFilePath).GetFileInfo().Directory;
+                DirectoryInfo resourceDir = Server.MapPath(ResourceFilePath).GetFileInfo().Directory;
                 // The folder for the resource file is created before saving, because the file may
                 // not exist yet.
-                if (!GlobalDir.Exists)
+                if (!resourceDir.Exists)
                 {
-                    GlobalDir.Create();
+                    resourceDir.Create();
                 }
                 LocalizationProvider.Instance.SaveString(key, value, ResourceFilePath, _Language, ModuleContext.PortalSettings,
                     DotNetNuke.Services.Localization.LocalizationProvider.CustomizedLocale.None, true, true);
@@ -543,10 +538,10 @@ namespace NorteNor.FormBuilder
             // found.
             if (!Context.Items.Contains(Name))
             {
-                Control ClientResourceIncludes = (Control)this.DnnPage.FindControl("ClientResourceIncludes");
+                Control ClientResourceIncludes = this.DnnPage.FindControl("ClientResourceIncludes");
                 if (ClientResourceIncludes != null)
                 {
-                    var NotCss = new DnnCssInclude
+                    var cssInclude = new DnnCssInclude
                     {
                         ForceProvider = "DnnPageHeaderProvider",
                         Priority = priority,
@@ -558,12 +553,12 @@ namespace NorteNor.FormBuilder
                     // into media, so the styles apply without blocking render.
                     if (Async)
                     {
-                        NotCss.HtmlAttributes.Add("media", "none");
-                        NotCss.HtmlAttributes.Add("title", "all");
-                        NotCss.HtmlAttributes.Add("onload", "this.media=this.title");
+                        cssInclude.HtmlAttributes.Add("media", "none");
+                        cssInclude.HtmlAttributes.Add("title", "all");
+                        cssInclude.HtmlAttributes.Add("onload", "this.media=this.title");
                     }
 
-                    ClientResourceIncludes.Controls.Add(NotCss);
+                    ClientResourceIncludes.Controls.Add(cssInclude);
                     Context.Items.Add(Name, "true");
                 }
             }
@@ -573,7 +568,7 @@ namespace NorteNor.FormBuilder
         {
             if (!Context.Items.Contains(Name))
             {
-                Control ClientResourceIncludes = (Control)this.DnnPage.FindControl("ClientResourceIncludes");
+                Control ClientResourceIncludes = this.DnnPage.FindControl("ClientResourceIncludes");
                 if (ClientResourceIncludes != null)
                 {
                     // A Google reCAPTCHA script bound as async gets a deferred loader instead of
@@ -585,7 +580,7 @@ namespace NorteNor.FormBuilder
                     }
                     else
                     {
-                        var NotJs = new DnnJsInclude
+                        var jsInclude = new DnnJsInclude
                         {
                             ForceProvider = Async ? "DnnFormBottomProvider" : "DnnBodyProvider",
                             Priority = priority,
@@ -594,9 +589,9 @@ namespace NorteNor.FormBuilder
                         };
                         if (Async)
                         {
-                            NotJs.HtmlAttributes.Add("async", "async");
+                            jsInclude.HtmlAttributes.Add("async", "async");
                         }
-                        ClientResourceIncludes.Controls.Add(NotJs);
+                        ClientResourceIncludes.Controls.Add(jsInclude);
                     }
                     Context.Items.Add(Name, "true");
                 }

@@ -75,7 +75,7 @@ namespace NorteNor.FormBuilder.Controller
         [AllowAnonymous, HttpPost]
         public RESTfulResult SubmitForm(int FormId, bool HasAdminPage = false)
         {
-            var uploadFiles = new Dictionary<string, string>();
+            var recordFields = new Dictionary<string, string>();
 
             var InputForm = new Dictionary<string, string>();
 
@@ -102,7 +102,7 @@ namespace NorteNor.FormBuilder.Controller
                 "FormValidate_Encoded",
                 }).ToList().Exists(x => key.StartsWith(x, StringComparison.OrdinalIgnoreCase)))
                 {
-                    uploadFiles.Set(key, Request.Form[key]);
+                    recordFields.Set(key, Request.Form[key]);
                 }
                 InputForm.Set(key, Request.Form[key]);
             }
@@ -138,10 +138,10 @@ namespace NorteNor.FormBuilder.Controller
             {
                 return Error(Lang("Too many submissions. Please wait a few seconds…"));
             }
-            string ErrRecaptchaV3 = "";
-            if (!SubmitFormToImageRecaptcha(formItem, InputForm, formElements, ref ErrRecaptchaV3))
+            string ErrImageCaptcha = "";
+            if (!SubmitFormToImageCaptcha(formItem, InputForm, formElements, ref ErrImageCaptcha))
             {
-                return Error(ErrRecaptchaV3);
+                return Error(ErrImageCaptcha);
             }
             string ErrGoogleRecaptcha = "";
             if (!HasAdminPage && !SubmitFormToGoogleRecaptcha(formItem, InputForm, formSettings, ref ErrGoogleRecaptcha))
@@ -171,11 +171,11 @@ namespace NorteNor.FormBuilder.Controller
             _recordRepository.Save(recordItem);
             if (recordItem.Id > 0)
             {
-                UploadFiles(formItem, uploadFiles, formSettings);
+                UploadFiles(formItem, recordFields, formSettings);
 
-                SignatureToFiles(formItem, uploadFiles, formSettings, formElements);
+                SignatureToFiles(formItem, recordFields, formSettings, formElements);
 
-                var saveDatas = _recordDataRepository.SaveByRecordId(uploadFiles, PortalId, recordItem.Id);
+                var saveDatas = _recordDataRepository.SaveByRecordId(recordFields, PortalId, recordItem.Id);
 
                 //邮件处理
 
@@ -192,7 +192,7 @@ namespace NorteNor.FormBuilder.Controller
                     PortalSettings = base.PortalSettings,
                     MailSettings = MailSettings,
                 };
-                containerHub.Resolve<ITinyMessengerHub>().PublishAsync(eventMessage);
+                container.Resolve<ITinyMessengerHub>().PublishAsync(eventMessage);
 
                 //处理数据
                 if (!formSettings.GetValue<bool>("RecordStorage", true))
@@ -261,16 +261,16 @@ namespace NorteNor.FormBuilder.Controller
                 string googleSiteToken = InputForm.GetValue<string>("GoogleRecaptcha_Encoded" + FormItem.Id, "");
                 if (!googleSiteToken.IsNullOrWhiteSpace())
                 {
-                    var captchResponse = SubmitFormToGoogleRecaptchaValidate(FormSettings, googleSiteToken);
-                    if (captchResponse != null && captchResponse.Count > 0)
+                    var captchaResponse = SubmitFormToGoogleRecaptchaValidate(FormSettings, googleSiteToken);
+                    if (captchaResponse != null && captchaResponse.Count > 0)
                     {
-                        string Status = captchResponse.ContainsKey("success") ? captchResponse["success"].ToString() : "false";
+                        string Status = captchaResponse.ContainsKey("success") ? captchaResponse["success"].ToString() : "false";
                         if (Status.ToLower() != "true")
                         {
                             isValid = false;
-                            if (captchResponse.ContainsKey("error-codes"))
+                            if (captchaResponse.ContainsKey("error-codes"))
                             {
-                                string errCodes = captchResponse.ContainsKey("error-codes") ? (captchResponse["error-codes"] as ArrayList)[0].ToString() : "";
+                                string errCodes = captchaResponse.ContainsKey("error-codes") ? (captchaResponse["error-codes"] as ArrayList)[0].ToString() : "";
                                 switch (errCodes)
                                 {
                                     case "missing-input-secret":
@@ -290,23 +290,23 @@ namespace NorteNor.FormBuilder.Controller
                                         break;
                                 }
                             }
-                            else if (captchResponse.ContainsKey("error-net"))
+                            else if (captchaResponse.ContainsKey("error-net"))
                             {
-                                ErrorMessage = Convert.ToString(captchResponse["error-net"]);
+                                ErrorMessage = Convert.ToString(captchaResponse["error-net"]);
                             }
                         }
                         else
                         {
-                            if (captchResponse.ContainsKey("score") && !string.IsNullOrEmpty(captchResponse["score"].ToString()))
+                            if (captchaResponse.ContainsKey("score") && !string.IsNullOrEmpty(captchaResponse["score"].ToString()))
                             {
                                 double val = 0.1;
-                                if (double.TryParse(captchResponse["score"].ToString(), out val))
+                                if (double.TryParse(captchaResponse["score"].ToString(), out val))
                                 {
-                                    string tempSocre = SiteSettings.GetValue<string>("GoogleRecaptcha_Score", "0.5");
-                                    double settingScre = 0;
-                                    if (double.TryParse(tempSocre, NumberStyles.Any, CultureInfo.InvariantCulture, out settingScre))
+                                    string minScoreText = SiteSettings.GetValue<string>("GoogleRecaptcha_Score", "0.5");
+                                    double minScore = 0;
+                                    if (double.TryParse(minScoreText, NumberStyles.Any, CultureInfo.InvariantCulture, out minScore))
                                     {
-                                        if (val < settingScre)
+                                        if (val < minScore)
                                         {
                                             ErrorMessage = string.Format(Lang("The score [{0}] of your access behavior is too low. In order to prevent robots from submitting, this submission has been blocked!"), val);
                                             isValid = false;
@@ -469,7 +469,7 @@ namespace NorteNor.FormBuilder.Controller
         /// <param name="InputForm"></param>
         /// <param name="FormElements"></param>
         /// <returns></returns>
-        private bool SubmitFormToImageRecaptcha(FormModel FormItem, Dictionary<string, string> InputForm, List<ElementItem> FormElements, ref string ErrorMessage)
+        private bool SubmitFormToImageCaptcha(FormModel FormItem, Dictionary<string, string> InputForm, List<ElementItem> FormElements, ref string ErrorMessage)
         {
             bool isValid = true;
             if (FormElements.Any(x => x.Type == "captcha"))
@@ -478,10 +478,10 @@ namespace NorteNor.FormBuilder.Controller
                 string EncodedResponse = InputForm.GetValue<string>("ImageRecaptcha_Encoded", "");
                 if (!EncodedResponse.IsNullOrWhiteSpace())
                 {
-                    var _formValidateCodeToken = new CookieUtil(Context).Get<string>(string.Format("captcha{0}", FormItem.Id), "");
+                    var captchaHash = new CookieUtil(Context).Get<string>(string.Format("captcha{0}", FormItem.Id), "");
                     // The answer is checked once: its cookie is expired, so a new image is needed for the next try.
                     new CookieUtil(Context).Del(string.Format("captcha{0}", FormItem.Id));
-                    if (_formValidateCodeToken.IsNullOrWhiteSpace() || _formValidateCodeToken.ToLower() != (EncodedResponse.ToLower() + Host.GUID).StringToMD5().ToLower())
+                    if (captchaHash.IsNullOrWhiteSpace() || captchaHash.ToLower() != (EncodedResponse.ToLower() + Host.GUID).StringToMD5().ToLower())
                     {
                         isValid = false;
                         ErrorMessage = Lang(captcha.Args.GetValue<string>("FailedText", "The CAPTCHA verification failed, try again."));
@@ -512,19 +512,19 @@ namespace NorteNor.FormBuilder.Controller
                 var sigElements = FormElements.Where(x => x.Type == "signature").ToList();
                 if (sigElements != null && sigElements.Count > 0)
                 {
-                    IFolderInfo ModuleuFormFolder = GetFormFolder(FormItem.Id);
+                    IFolderInfo formFolder = GetFormFolder(FormItem.Id);
                     foreach (var item in sigElements)
                     {
-                        string inputSigda = InputForm.GetValue<string>(item.Name, "");
-                        if (!inputSigda.IsNullOrWhiteSpace() && inputSigda.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && PortalController.Instance.HasSpaceAvailable(FormItem.PortalId, inputSigda.Length))
+                        string signatureData = InputForm.GetValue<string>(item.Name, "");
+                        if (!signatureData.IsNullOrWhiteSpace() && signatureData.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && PortalController.Instance.HasSpaceAvailable(FormItem.PortalId, signatureData.Length))
                         {
-                            var Md5CusIp = inputSigda.StringToMD5();
-                            string signatureFileName = "signature-" + Md5CusIp + ".png";
-                            byte[] fileData = Convert.FromBase64String(inputSigda.RemoveNormal("data:image/png;base64,", "data:image/jpeg;base64,", "data:image/webp;base64,"));
+                            var signatureHash = signatureData.StringToMD5();
+                            string signatureFileName = "signature-" + signatureHash + ".png";
+                            byte[] fileData = Convert.FromBase64String(signatureData.RemoveNormal("data:image/png;base64,", "data:image/jpeg;base64,", "data:image/webp;base64,"));
                             if (fileData != null && fileData.Length > 0)
                             {
-                                string tempFileName = ReNameFileExists(ModuleuFormFolder, signatureFileName);
-                                IFileInfo dnnFile = FileManager.Instance.AddFile(ModuleuFormFolder, tempFileName, fileData.ToStream(), false);
+                                string tempFileName = ReNameFileExists(formFolder, signatureFileName);
+                                IFileInfo dnnFile = FileManager.Instance.AddFile(formFolder, tempFileName, fileData.ToStream(), false);
                                 if (dnnFile != null && dnnFile.IsEnabled)
                                 {
                                     InputForm.Set(item.Name, PortalSettings.HomeDirectory + dnnFile.RelativePath);
@@ -546,7 +546,7 @@ namespace NorteNor.FormBuilder.Controller
             bool Success = true;
             if (Request.Files != null && Request.Files.Count > 0)
             {
-                IFolderInfo ModuleuFormFolder = GetFormFolder(FormItem.Id);
+                IFolderInfo formFolder = GetFormFolder(FormItem.Id);
                 var allKeys = Request.Files.AllKeys.Distinct();
                 foreach (var key in allKeys)
                 {
@@ -556,8 +556,8 @@ namespace NorteNor.FormBuilder.Controller
                     {
                         if (CheckValidFileName(PostFile.FileName) && PortalController.Instance.HasSpaceAvailable(FormItem.PortalId, PostFile.ContentLength))
                         {
-                            string tempFileName = ReNameFileExists(ModuleuFormFolder, PostFile.FileName, FormSettings.GetValue<bool>("FileNameEncryption", false));
-                            IFileInfo dnnFile = FileManager.Instance.AddFile(ModuleuFormFolder, tempFileName, PostFile.InputStream, false);
+                            string tempFileName = ReNameFileExists(formFolder, PostFile.FileName, FormSettings.GetValue<bool>("FileNameEncryption", false));
+                            IFileInfo dnnFile = FileManager.Instance.AddFile(formFolder, tempFileName, PostFile.InputStream, false);
                             if (dnnFile != null && dnnFile.IsEnabled) DnnFiles.Add(dnnFile);
                         }
                     });
@@ -582,12 +582,12 @@ namespace NorteNor.FormBuilder.Controller
         {
             string fileExtension = Path.GetExtension(fileName);
             string filename = fileName.SubString(0, fileName.LastIndexOf(fileExtension));
-            string CharEncryption = IsFileNameEncryption ? "-" + Guid.NewGuid().ToString("N").SubString(0, 5) : string.Empty;
-            fileName = filename + CharEncryption + fileExtension;
+            string randomSuffix = IsFileNameEncryption ? "-" + Guid.NewGuid().ToString("N").SubString(0, 5) : string.Empty;
+            fileName = filename + randomSuffix + fileExtension;
             var i = 1;
             while (FileManager.Instance.FileExists(folder, fileName))
             {
-                fileName = $"{filename}{CharEncryption}-{i}{fileExtension}";
+                fileName = $"{filename}{randomSuffix}-{i}{fileExtension}";
                 i += 1;
             }
             return fileName;
@@ -636,8 +636,8 @@ namespace NorteNor.FormBuilder.Controller
                 {
                     divNode.SetAttributeValue("action", DnnUrl.Action("SubmitForm", "FormBuilder", new { FormId = formItem.Id }));
                     HtmlNode htmlothers = HtmlNode.CreateNode("<div class=\"form-others\"></div>");
-                    htmlothers.AppendChild(HtmlNode.CreateNode($"<input type=\"hidden\" id=\"FormUrl{formId}\" name=\"FormUrl{formId}\" value=\"{HttpUtility.HtmlAttributeEncode(Convert.ToString(Context.Request.GetFullUrl()))}\" />"));
-                    htmlothers.AppendChild(HtmlNode.CreateNode($"<input type=\"hidden\" id=\"ReferringUrl{formId}\" name=\"ReferringUrl{formId}\" value=\"{HttpUtility.HtmlAttributeEncode(Convert.ToString(Context.Request.GetUrlReferrer()))}\" />"));
+                    htmlothers.AppendChild(HtmlNode.CreateNode($"<input type=\"hidden\" id=\"FormUrl{formId}\" name=\"FormUrl{formId}\" value=\"{HttpUtility.HtmlAttributeEncode(Context.Request.GetFullUrl())}\" />"));
+                    htmlothers.AppendChild(HtmlNode.CreateNode($"<input type=\"hidden\" id=\"ReferringUrl{formId}\" name=\"ReferringUrl{formId}\" value=\"{HttpUtility.HtmlAttributeEncode(Context.Request.GetUrlReferrer())}\" />"));
 
                     if (formSettings.GetValue<bool>("GoogleRecaptcha_Enable", false))
                     {
@@ -664,10 +664,10 @@ namespace NorteNor.FormBuilder.Controller
                 viewModels.FormHTML = doc?.DocumentNode.OuterHtml;
             }
             List<ResourceEntity> resources = new List<ResourceEntity>();
-            String Resobj = formConfigs.GetValue<string>("Resources", "[]");
-            if (!Resobj.IsNullOrWhiteSpace() && Resobj != "[]")
+            String resourcesJson = formConfigs.GetValue<string>("Resources", "[]");
+            if (!resourcesJson.IsNullOrWhiteSpace() && resourcesJson != "[]")
             {
-                resources.AddRange(JsonConvert.DeserializeObject<List<ResourceEntity>>(Resobj) ?? new List<ResourceEntity>());
+                resources.AddRange(JsonConvert.DeserializeObject<List<ResourceEntity>>(resourcesJson) ?? new List<ResourceEntity>());
             }
             resources.Add(new ResourceEntity($"{ModulePath}Resources/theme/css/from-theme.css"));
             resources.Add(new ResourceEntity(DnnUrl.ValidationLangJS()));
