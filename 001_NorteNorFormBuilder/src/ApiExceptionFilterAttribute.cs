@@ -31,8 +31,8 @@ namespace NorteNor.FormBuilder
                 string ActionName = actionExecutedContext.ActionContext.ActionDescriptor.ActionName;
                 string ControllerName = actionExecutedContext.ActionContext.ControllerContext.ControllerDescriptor.ControllerName;
 
-                string ResourceFLile = string.IsNullOrEmpty(LocalResourceFile) ? Localization.ExceptionsResourceFile : LocalResourceFile;
-                string MessageKey = string.IsNullOrEmpty(this.MessageKey) ? ControllerName + "_" + ActionName + ".Error" : this.MessageKey;
+                string resourceFile = string.IsNullOrEmpty(LocalResourceFile) ? Localization.ExceptionsResourceFile : LocalResourceFile;
+                string messageKey = string.IsNullOrEmpty(this.MessageKey) ? ControllerName + "_" + ActionName + ".Error" : this.MessageKey;
 
                 HttpStatusCode statusCode = actionExecutedContext.Response?.StatusCode ?? HttpStatusCode.InternalServerError;
                 string message = exception.GetType().Name + ": " + exception.Message;
@@ -61,7 +61,7 @@ namespace NorteNor.FormBuilder
                 {
                     Content = new StringContent(Json.ToJson(new RESTfulResult() { code = (int)statusCode, success = false, msg = message })),
                     StatusCode = HttpStatusCode.OK,
-                    ReasonPhrase = Localization.GetString(MessageKey, ResourceFLile)
+                    ReasonPhrase = Localization.GetString(messageKey, resourceFile)
                 };
 
                 //log excepiotn

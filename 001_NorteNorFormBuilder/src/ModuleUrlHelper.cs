@@ -171,31 +171,31 @@ namespace NorteNor.FormBuilder
         /// </summary>
         public string ValidationLangJS()
         {
-            var vlang = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-en.js";
+            var scriptUrl = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-en.js";
             // The comparison is case-sensitive, so "en-US" still goes through the file lookups
             // below.
             if (Language != "en-us")
             {
-                string strTemp = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-{Language}.js";
+                string languageScript = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-{Language}.js";
                 // Order of lookup: the full culture file, then the neutral part before the dash
                 // (for example "zh-cn" gives "zh"), and finally the English file.
-                if (System.IO.File.Exists(HttpContext.Server.MapPath(strTemp)))
+                if (System.IO.File.Exists(HttpContext.Server.MapPath(languageScript)))
                 {
-                    vlang = strTemp;
+                    scriptUrl = languageScript;
                 }
                 else if (Language.IndexOf("-") >= 0)
                 {
                     // Remove keeps only what comes before the first dash.
                     var lang = Language.Remove(Language.IndexOf("-"));
-                    strTemp = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-{lang}.js";
-                    if (System.IO.File.Exists(HttpContext.Server.MapPath(strTemp)))
+                    languageScript = $"{ModulePath}Resources/plugins/validation/languages/jquery.validationEngine-{lang}.js";
+                    if (System.IO.File.Exists(HttpContext.Server.MapPath(languageScript)))
                     {
-                        vlang = strTemp;
+                        scriptUrl = languageScript;
                     }
                 }
             }
 
-            return vlang;
+            return scriptUrl;
         }
     }
 }

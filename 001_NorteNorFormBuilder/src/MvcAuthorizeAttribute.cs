@@ -92,14 +92,13 @@ namespace NorteNor.FormBuilder
         /// </summary>
         protected bool HasPowerAccess(AuthorizationContext filterContext)
         {
-            var result = false;
-            var DnnController = filterContext.Controller as DnnController;
+            var dnnController = filterContext.Controller as DnnController;
             // Check if admin
-            if (HasAdmin(DnnController.ModuleContext.PortalSettings.UserInfo)) return true;
+            if (HasAdmin(dnnController.ModuleContext.PortalSettings.UserInfo)) return true;
             // Check if have permission
-            if (HasModuleAccess(DnnController.ModuleContext.Configuration)) return true;
+            if (HasModuleAccess(dnnController.ModuleContext.Configuration)) return true;
 
-            return result;
+            return false;
         }
 
         protected bool HasAdmin(UserInfo user)

@@ -29,7 +29,7 @@ namespace NorteNor.FormBuilder
 
         public string ConvertHTML(ModuleInfo modInfo,Hashtable Settings, PortalModuleBase Context)
         {
-            ModuleContext = CreateModuleControl(modInfo, Settings, Context as PortalModuleBase);
+            ModuleContext = CreateModuleControl(modInfo, Settings, Context);
             InputSettings = Settings;
 
 
@@ -212,7 +212,7 @@ namespace NorteNor.FormBuilder
                     Template = fileInfo.ReadAllText();
                 }
             }
-            return ServiceLocator<IViewTemplate, ViewTemplate>.Instance.RenderForSource(Template, (dynamic)model);
+            return ServiceLocator<IViewTemplate, ViewTemplate>.Instance.RenderForSource(Template, model);
         }
 
         /// <summary>

@@ -143,17 +143,17 @@ namespace NorteNor.FormBuilder.Api
         [System.Web.Http.HttpPost()]
         public RESTfulResult Upload()
         {
-            var Files = System.Web.HttpContext.Current.Request.Files;
-            if (Files != null && Files.Count > 0)
+            var postedFiles = System.Web.HttpContext.Current.Request.Files;
+            if (postedFiles != null && postedFiles.Count > 0)
             {
                 // Only the first posted file is stored; further files in the same request are
                 // ignored.
-                var File = Files[0];
+                var postedFile = postedFiles[0];
                 // Name is checked before any bytes are written to the folder.
-                if (CheckValidFileName(File.FileName))
+                if (CheckValidFileName(postedFile.FileName))
                 {
-                    IFileInfo fileItem = DotNetNuke.ComponentModel.ComponentBase<IFileManager, FileManager>.Instance.AddFile(ModuleFolder, File.FileName, File.InputStream);
-                    return Success("[ " + File.FileName + " ]" + Lang("File uploaded successfully!"), new
+                    IFileInfo fileItem = DotNetNuke.ComponentModel.ComponentBase<IFileManager, FileManager>.Instance.AddFile(ModuleFolder, postedFile.FileName, postedFile.InputStream);
+                    return Success("[ " + postedFile.FileName + " ]" + Lang("File uploaded successfully!"), new
                     {
                         Url = PortalSettings.HomeDirectory + fileItem.RelativePath
                     });

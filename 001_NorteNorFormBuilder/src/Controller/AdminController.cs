@@ -278,8 +278,8 @@ namespace NorteNor.FormBuilder.Controller
             // The menu file is read and parsed on every call, so edits to it show without a
             // restart.
             string jsonItems = FileExtensions.ReadAllText(FileExtensions.GetFileInfo(HttpContext.Server.MapPath(ModulePath + "Resources/admin/data/menu.json")));
-            var json = Newtonsoft.Json.JsonConvert.DeserializeObject<List<AdminMenuItem>>(jsonItems);
-            json.ForEach(r => {
+            var menus = Newtonsoft.Json.JsonConvert.DeserializeObject<List<AdminMenuItem>>(jsonItems);
+            menus.ForEach(r => {
                 r.title =  Lang(r.title);
                 // A link is built only when href is empty and both controller and action are set.
                 // Top-level items pass no query routes, unlike child items.
@@ -292,7 +292,7 @@ namespace NorteNor.FormBuilder.Controller
                      r.children = HandleAdminMenu(r.children, KeyIDs );
                 }
             });
-            return NorteNor.FormBuilder.Json.ToJson(json);
+            return NorteNor.FormBuilder.Json.ToJson(menus);
          }
         /// <summary>
         /// Localizes titles and builds links for each level, recursing through children. Items

@@ -72,7 +72,7 @@ namespace NorteNor.FormBuilder.Controller
         [HttpGet]
         [MvcAuthorize(ControllerType = ControllerType.Api)]
 
-        public RESTfulResult GetPagedList(string searchTerm = "", int Status = 1, int PageIndex = 1, int PageSize = 10)
+        public RESTfulResult GetPagedList(string searchTerm = "", int Status = (int)FormStatus.Active, int PageIndex = 1, int PageSize = 10)
         {
             // Status -1 or lower skips the status filter and lists forms in every status. The
             // search is a plain substring match on the name.
@@ -438,7 +438,7 @@ namespace NorteNor.FormBuilder.Controller
         [HttpGet]
         [MvcAuthorize(ControllerType = ControllerType.Api)]
 
-        public ActionResult ExportData(int Status = 1, string DataType = "all", string Ids = "")
+        public ActionResult ExportData(int Status = (int)FormStatus.Active, string DataType = "all", string Ids = "")
         {
             IQueryable<FormModel> query = _formRepository.GetQueryable(PortalId);
             // When DataType is "selected" with no ids, the filter Id == 0 is used so the export
