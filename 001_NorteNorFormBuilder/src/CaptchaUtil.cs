@@ -14,8 +14,8 @@ namespace NorteNor.FormBuilder
         {
             int iAnswer = 0;
             char[] operators = { '+', '-', '*' };
-            string NUM = string.Empty;
-            char SOM;
+            string captchaText = string.Empty;
+            char digit;
             Random r = new Random();
             // Next() is never negative, so % 10 gives 0–9.
             int intFirstNum = r.Next() % 10;
@@ -48,16 +48,15 @@ namespace NorteNor.FormBuilder
 
             // Adding 0x30 turns a digit 0–9 into its character '0'–'9'. This only holds because
             // each operand is a single digit.
-            SOM = (char)(intFirstNum + 0x30);
-            NUM += SOM.ToString();
+            digit = (char)(intFirstNum + 0x30);
+            captchaText += digit.ToString();
 
-            NUM += charOperator.ToString();
+            captchaText += charOperator.ToString();
 
-            SOM = (char)(intSecondNum + 0x30);
-            NUM += SOM.ToString();
+            digit = (char)(intSecondNum + 0x30);
+            captchaText += digit.ToString();
 
-            var aa = new Tuple<string, int>(NUM, iAnswer);
-            return aa;
+            return new Tuple<string, int>(captchaText, iAnswer);
         }
 
         /// <summary>

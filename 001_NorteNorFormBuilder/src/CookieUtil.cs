@@ -19,61 +19,61 @@ namespace NorteNor.FormBuilder
         /// <summary>
         /// cookie写入
         /// </summary>
-        /// <param name="somekey"></param>
-        /// <param name="somevalue"></param>
-        public void Set(string somekey, string somevalue)
+        /// <param name="key"></param>
+        /// <param name="value"></param>
+        public void Set(string key, string value)
         {
-            Context.Response.Cookies.Add(new HttpCookie(somekey, somevalue));
+            Context.Response.Cookies.Add(new HttpCookie(key, value));
         }
 
         /// <summary>
         /// cookie持久化写入
         /// </summary>
-        /// <param name="somekey"></param>
-        /// <param name="somevalue"></param>
-        public void Set(string somekey, string somevalue, DateTime? Expires = null, bool HttpOnly = false, string Domain = "")
+        /// <param name="key"></param>
+        /// <param name="value"></param>
+        public void Set(string key, string value, DateTime? Expires = null, bool HttpOnly = false, string Domain = "")
         {
             // A call with just key and value binds to the two-argument overload, not this one.
             // Here a missing Expires means one day from server local time.
-            var ck = new HttpCookie(somekey, somevalue)
+            var cookie = new HttpCookie(key, value)
             {
                 Expires = Expires.HasValue ? Expires.Value : DateTime.Now.AddDays(1),
                 HttpOnly = HttpOnly,
                 Domain = Domain,
             };
 
-            Context.Response.Cookies.Add(ck);
+            Context.Response.Cookies.Add(cookie);
         }
 
         /// <summary>
         /// 获取Cookie
         /// </summary>
         /// <typeparam name="T"></typeparam>
-        /// <param name="somekey"></param>
-        /// <param name="value"></param>
+        /// <param name="key"></param>
+        /// <param name="defaultValue"></param>
         /// <returns></returns>
-        public T Get<T>(string somekey, T value)
+        public T Get<T>(string key, T defaultValue)
         {
             try
             {
                 // Any exception while reading or converting returns the caller's fallback value.
-                return Context.Request.Cookies.GetValue<T>(somekey, value);
+                return Context.Request.Cookies.GetValue<T>(key, defaultValue);
             }
             catch (Exception)
             {
-                return value;
+                return defaultValue;
             }
         }
 
         /// <summary>
         /// 删除持久化Cookie
         /// </summary>
-        /// <param name="somekey">Cookie名称</param>
-        public void Del(string somekey)
+        /// <param name="key">Cookie名称</param>
+        public void Del(string key)
         {
-            Context.Response.Cookies.Remove(somekey);
+            Context.Response.Cookies.Remove(key);
             // An expired cookie of the same name makes the browser drop the one it keeps.
-            Context.Response.Cookies.Add(new HttpCookie(somekey) { Expires = DateTime.Now.AddDays(-1) });
+            Context.Response.Cookies.Add(new HttpCookie(key) { Expires = DateTime.Now.AddDays(-1) });
         }
     }
 }

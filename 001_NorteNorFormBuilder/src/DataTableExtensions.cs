@@ -20,9 +20,8 @@ namespace NorteNor.FormBuilder
                 return list;
             }
 
-            var propertys = typeof(T).GetProperties().Where(u => u.CanWrite);
-            list = ToEntity<T>(dt, propertys);
-            return list;
+            var properties = typeof(T).GetProperties().Where(u => u.CanWrite);
+            return ToEntity<T>(dt, properties);
         }
 
         public static T ToEntity<T>(this DataTable dt)
@@ -33,13 +32,13 @@ namespace NorteNor.FormBuilder
             table.Rows.Add(dt.Rows[0].ItemArray);
             return ToList<T>(table)[0];
         }
-        static List<T> ToEntity<T>(this DataTable dt, IEnumerable<PropertyInfo> propertys)
+        static List<T> ToEntity<T>(this DataTable dt, IEnumerable<PropertyInfo> properties)
         {
             var list = new List<T>();
             foreach (DataRow dr in dt.Rows)  //循序获取
             {
                 T model = Activator.CreateInstance<T>();
-                foreach (var p in propertys)  //循序赋值
+                foreach (var p in properties)  //循序赋值
                 {
                     var propertyName = p.Name;
                     if (dt.Columns.Contains(propertyName))

@@ -29,14 +29,14 @@ namespace NorteNor.FormBuilder
             // Reuses the token already stored in this form's cookie, so repeated renders return
             // the same value. The current UTC tick count becomes the token only when no cookie
             // exists yet.
-            long nt = xUserTime.UtcTime().Ticks;
+            long token = xUserTime.UtcTime().Ticks;
             string value = Cookie.Get($"FormValidate_Encoded{FormId.ToString()}", "");
             if (!value.IsNullOrWhiteSpace())
-                nt = UrlUtils.DecryptParameter(value).ConvertToLong();
+                token = UrlUtils.DecryptParameter(value).ConvertToLong();
             else
-                Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(nt.ToString()));
+                Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(token.ToString()));
 
-            return nt;
+            return token;
         }
 
 
@@ -50,9 +50,9 @@ namespace NorteNor.FormBuilder
         {
             // Always overwrites the cookie with a fresh tick value, so any token handed out
             // earlier for this form stops matching.
-            long nt = xUserTime.UtcTime().Ticks;
-            Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(nt.ToString()));
-            return nt;
+            long token = xUserTime.UtcTime().Ticks;
+            Cookie.Set($"FormValidate_Encoded{FormId.ToString()}", UrlUtils.EncryptParameter(token.ToString()));
+            return token;
         }
 
         /// <summary>
@@ -66,24 +66,24 @@ namespace NorteNor.FormBuilder
             bool result = false;
             // The posted field and the cookie share one name per form. Missing, empty or
             // whitespace input fails at once.
-            string requstToken = InputForm.GetValue($"FormValidate_Encoded{FormId.ToString()}", "");
-            if (!requstToken.IsNullOrWhiteSpace())
+            string postedValue = InputForm.GetValue($"FormValidate_Encoded{FormId.ToString()}", "");
+            if (!postedValue.IsNullOrWhiteSpace())
             {
-                long RequestValidate = 0;
+                long cookieToken = 0;
                 try
                 {
                     // The posted token is decrypted with a per-form key, while the cookie value
                     // uses the single-argument overload. A value copied from the cookie into the
                     // form therefore is not decrypted under the same key.
-                    long Token = UrlUtils.DecryptParameter(requstToken, $"FormValidate{FormId.ToString()}").ConvertToLong();
-                    string cookieReq = Cookie.Get($"FormValidate_Encoded{FormId.ToString()}", "");
-                    if (!cookieReq.IsNullOrWhiteSpace())
+                    long postedToken = UrlUtils.DecryptParameter(postedValue, $"FormValidate{FormId.ToString()}").ConvertToLong();
+                    string cookieValue = Cookie.Get($"FormValidate_Encoded{FormId.ToString()}", "");
+                    if (!cookieValue.IsNullOrWhiteSpace())
                     {
-                        RequestValidate = UrlUtils.DecryptParameter(cookieReq).ConvertToLong();
+                        cookieToken = UrlUtils.DecryptParameter(cookieValue).ConvertToLong();
                     }
-                    // A missing cookie leaves RequestValidate at 0, so the request fails. Any
+                    // A missing cookie leaves cookieToken at 0, so the request fails. Any
                     // decrypt or parse exception is swallowed and also yields false.
-                    if (RequestValidate > 0 && Token == RequestValidate)
+                    if (cookieToken > 0 && postedToken == cookieToken)
                     {
                         result = true;
                     }

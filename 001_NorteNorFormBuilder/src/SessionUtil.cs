@@ -53,9 +53,9 @@ namespace NorteNor.FormBuilder
         /// </summary>
         /// <param name="strSessionName"></param>
         /// <returns></returns>
-        public T Get<T>(string strSessionName, T value)
+        public T Get<T>(string strSessionName, T defaultValue)
         {
-            return Context.Session.GetValue(strSessionName, value);
+            return Context.Session.GetValue(strSessionName, defaultValue);
         }
 
         /// <summary>

@@ -7,11 +7,11 @@ namespace NorteNor.FormBuilder
 {
     public static class StreamExtensions
     {
-        public static string ReadToEnd(this Stream stream, Encoding encoder = null)
+        public static string ReadToEnd(this Stream stream, Encoding encoding = null)
         {
             // NUL characters are removed from the text. The reader is not disposed, so the stream
             // stays open.
-            return new StreamReader(stream, encoder ?? Encoding.UTF8).ReadToEnd().Replace("\0", "");
+            return new StreamReader(stream, encoding ?? Encoding.UTF8).ReadToEnd().Replace("\0", "");
         }
         public static Stream FillFormDataStream(this Stream stream, Dictionary<string, string> formData)
         {
@@ -22,9 +22,9 @@ namespace NorteNor.FormBuilder
             stream.Seek(0, SeekOrigin.Begin);
             return stream;
         }
-        public static string ConvertToString(this byte[] bytes, Encoding encoder = null)
+        public static string ConvertToString(this byte[] bytes, Encoding encoding = null)
         {
-            return (encoder ?? Encoding.UTF8).GetString(bytes);
+            return (encoding ?? Encoding.UTF8).GetString(bytes);
         }
         public static byte[] ToBytes(this Stream stream)
         {
