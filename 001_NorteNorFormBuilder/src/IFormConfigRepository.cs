@@ -29,9 +29,9 @@ namespace NorteNor.FormBuilder
         Dictionary<string, string> GetDictsByFormId(int PortalId, int FormId);
         Dictionary<string, object> GetSettingByFormId(int PortalId, int FormId);
         /// <summary>
-        /// SettingValue is the value returned when the setting is not found.
+        /// DefaultValue is the value returned when the setting is not found.
         /// </summary>
-        T GetValueByFormId<T>(int PortalId, int FormId, string SettingName, T SettingValue);
+        T GetValueByFormId<T>(int PortalId, int FormId, string SettingName, T DefaultValue);
         /// <summary>
         /// Saves the whole dictionary for one form and returns the stored rows.
         /// </summary>

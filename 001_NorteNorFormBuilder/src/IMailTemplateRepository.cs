@@ -18,7 +18,7 @@ namespace NorteNor.FormBuilder
         /// </summary>
         MailTemplateModel GetTemplate(int PortalId, string Name);
         void Delete(int PortalId, int Id);
-        void Delete(int PortalId, MailTemplateModel FormItem);
+        void Delete(int PortalId, MailTemplateModel Item);
         MailTemplateModel Get(int PortalId, int Id);
         IPagedList<MailTemplateModel> GetPagedList(string searchTerm, int PortalId, int pageIndex, int pageSize);
         MailTemplateModel Save(MailTemplateModel Item);

@@ -207,9 +207,9 @@ namespace NorteNor.FormBuilder
             return dict;
         }
 
-        public T GetValueByFormId<T>(int PortalId, int FormId, string SettingName, T SettingValue)
+        public T GetValueByFormId<T>(int PortalId, int FormId, string SettingName, T DefaultValue)
         {
-            return GetDictsByFormId(PortalId, FormId).GetValue(SettingName, SettingValue);
+            return GetDictsByFormId(PortalId, FormId).GetValue(SettingName, DefaultValue);
         }
 
         /// <summary>

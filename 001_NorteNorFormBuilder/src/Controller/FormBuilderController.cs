@@ -218,17 +218,17 @@ namespace NorteNor.FormBuilder.Controller
                     {
                         if (item.GetValue<string>("type", "") == "html")
                         {
-                            message = new TemplateTokenHandler().HandleAsync(eventMessage, item.GetValue<string>("html", message)).FirstOrDefault();
+                            message = new TemplateTokenHandler().Handle(eventMessage, item.GetValue<string>("html", message)).FirstOrDefault();
                             item.Set("html", message);
                         }
                         else if (new string[] { "message", "alert" }.Contains(item.GetValue<string>("type", "")))
                         {
-                            message = new TemplateTokenHandler().HandleAsync(eventMessage, item.GetValue<string>("message", message)).FirstOrDefault();
+                            message = new TemplateTokenHandler().Handle(eventMessage, item.GetValue<string>("message", message)).FirstOrDefault();
                             item.Set("message", message);
                         }
                         else if (item.GetValue<string>("type", "") == "redirect")
                         {
-                            string queryString = new TemplateTokenHandler().HandleAsync(eventMessage, item.GetValue<string>("queryString", "")).FirstOrDefault();
+                            string queryString = new TemplateTokenHandler().Handle(eventMessage, item.GetValue<string>("queryString", "")).FirstOrDefault();
                             item.Set("queryString", queryString);
                         }
                     }

@@ -127,7 +127,7 @@ namespace NorteNor.FormBuilder.EventBus
                                             foreach (var cf in Conditions)
                                             {
                                                 bool Decision = true;
-                                                string multition = cf.Match?.ToLower() ?? "any";
+                                                string matchMode = cf.Match?.ToLower() ?? "any";
                                                 if (cf.Logic != null && cf.Logic.Count > 0)
                                                 {
                                                     foreach (var LogicItem in cf.Logic)
@@ -165,12 +165,12 @@ namespace NorteNor.FormBuilder.EventBus
                                                                 break;
                                                         }
 
-                                                        if (multition == "any")
+                                                        if (matchMode == "any")
                                                         {
                                                             //任意符合条件的话触发 任意一个条件为true则true
                                                             if (_decision) { Decision = true; break; } else { Decision = false; }
                                                         }
-                                                        else if (multition == "all")
+                                                        else if (matchMode == "all")
                                                         {
                                                             //符合所有条件的话触发 任意一个条件为false则false
                                                             if (!_decision) { Decision = false; }
@@ -216,12 +216,12 @@ namespace NorteNor.FormBuilder.EventBus
                 //第一步 解析成可发送的邮件内容
                 var Email = await this.CreateMailHtml(Template);
                 //第二步 发送邮件
-                var Exception = await NetHelper.SendMailAsync(Email).ConfigureAwait(false);
-                if (!string.IsNullOrWhiteSpace(Exception))
+                var error = await NetHelper.SendMailAsync(Email).ConfigureAwait(false);
+                if (!string.IsNullOrWhiteSpace(error))
                 {
                     //记录一下日志
-                    Args.Controller.WriteLogError("Send Mail Error:" + Exception);
-                    throw new DotNetNuke.Services.Exceptions.ModuleLoadException("Send Mail Error: " + Exception);
+                    Args.Controller.WriteLogError("Send Mail Error:" + error);
+                    throw new DotNetNuke.Services.Exceptions.ModuleLoadException("Send Mail Error: " + error);
                 }
 
             }
@@ -254,7 +254,7 @@ namespace NorteNor.FormBuilder.EventBus
                 //验证SenderEmail如果没有/不是正确的邮箱地址
                 if (!Mail.IsValidEmailAddress(SenderEmail, Null.NullInteger))
                 {
-                    var EmailReplacedTokens = new TemplateTokenHandler().HandleAsync(Args, SenderEmail, SenderEmailName);
+                    var EmailReplacedTokens = new TemplateTokenHandler().Handle(Args, SenderEmail, SenderEmailName);
 
                     SenderEmail = EmailReplacedTokens[0];
                     SenderEmailName = EmailReplacedTokens[1];
@@ -280,7 +280,7 @@ namespace NorteNor.FormBuilder.EventBus
             //替换邮件模板中的Token为真实的值
             if (!string.IsNullOrWhiteSpace(Subject) || !string.IsNullOrWhiteSpace(Content))
             {
-                var EmailReplacedTokens = new TemplateTokenHandler().HandleAsync(Args, Subject, Content, To, Cc, Bcc, ReplyTo);
+                var EmailReplacedTokens = new TemplateTokenHandler().Handle(Args, Subject, Content, To, Cc, Bcc, ReplyTo);
 
                 Subject = EmailReplacedTokens[0];
                 Content = EmailReplacedTokens[1];

@@ -40,7 +40,7 @@ namespace NorteNor.FormBuilder.EventBus
             }
         }
 
-        public string[] HandleAsync(SubmitFormTinyMessageArgs args, params string[] Templates)
+        public string[] Handle(SubmitFormTinyMessageArgs args, params string[] Templates)
         {
             Args = args;
             if (Args.SubmitRecord != null && Args.SubmitRecord.Id > 0 && Templates != null && Templates.Length > 0)
@@ -53,9 +53,6 @@ namespace NorteNor.FormBuilder.EventBus
 
         public string[] ConvertTemplateTokens(SubmitFormTinyMessageArgs args, params string[] Templates)
         {
-            var rData = new EmailTagSubmitRecordOutput();
-            var fData = new EmailTagSubmitFormOutput();
-
             if (this.Contains("[Record#AllData]", Templates))
             {
                 var SubmittedData = Args.Controller.RenderTemplate("Resources/admin/data/mail.RecordTable.cshtml", new { elements = AllAllowInEmailElements.Where(x => x.ShowInEmail && Args.SubmitRecordDatas.Any(y => y.Name == x.Name)).ToList(), others = this });
@@ -134,14 +131,14 @@ namespace NorteNor.FormBuilder.EventBus
             #region 替换表单设计项
             if (this.Contains("[Element#", Templates))
             {
-                var Dic = Mapster.TypeAdapter.Adapt<List<RecordDataUIOutput>>(AllAllowInEmailElements);
-                Dic.ForEach(x =>
+                var elementValues = Mapster.TypeAdapter.Adapt<List<RecordDataUIOutput>>(AllAllowInEmailElements);
+                elementValues.ForEach(x =>
                 {
 
                     x.Value = Args.SubmitRecordDatas.Where(y => y.Name == x.Name).FirstOrDefault()?.Value;
                 });
 
-                foreach (var item in Dic)
+                foreach (var item in elementValues)
                 {
                     if (this.Contains("[Element#" + item.Name, Templates))
                     {

@@ -29,10 +29,9 @@ namespace NorteNor.FormBuilder.Models
 
         public void Register(TypeAdapterConfig config)
         {
-            // StatusText holds the description of the status enum value. The cast to Enum requires
-            // the source Status to be an enum.
+            // StatusText holds the description of the status enum value.
             config.ForType<FormModel, EmailTagSubmitFormOutput>()
-                .Map(dest => dest.StatusText, src => EnumExtensions.EnumToDescription((Enum)src.Status))
+                .Map(dest => dest.StatusText, src => EnumExtensions.EnumToDescription(src.Status))
                 ;
         }
     }

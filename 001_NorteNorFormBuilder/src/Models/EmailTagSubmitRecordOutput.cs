@@ -22,7 +22,7 @@ namespace NorteNor.FormBuilder.Models
         {
             // StatusText holds the status enum's description, not its name.
             config.ForType<RecordModel, EmailTagSubmitRecordOutput>()
-                .Map(dest => dest.StatusText, src => EnumExtensions.EnumToDescription((Enum)src.Status))
+                .Map(dest => dest.StatusText, src => EnumExtensions.EnumToDescription(src.Status))
                 ;
         }
     }

@@ -52,10 +52,10 @@ namespace NorteNor.FormBuilder.RazorTemplates
         /// <summary>
         /// For templates on a custom base type. The initializer is optional.
         /// </summary>
-        public static TemplateDescription<T> WithBaseType<T>(Action<T> inializer = null)
+        public static TemplateDescription<T> WithBaseType<T>(Action<T> initializer = null)
             where T : TemplateBase
         {
-            return new TemplateDescription<T>(inializer);
+            return new TemplateDescription<T>(initializer);
         }
     }
 }
