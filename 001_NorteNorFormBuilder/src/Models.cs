@@ -125,7 +125,7 @@ namespace NorteNor.FormBuilder
     }
     #endregion
 
-    #region FIelds
+    #region Fields
     /// <summary>
     /// Scoped by ModuleId, unlike the other models, which are scoped by PortalId, so fields belong
     /// to a module instance.
